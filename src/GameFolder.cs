@@ -13,7 +13,7 @@ namespace EvtaNix.Launcher
     static class GameFolder
     {
         /// <summary>Names the files the updater installed; it is what lets an update and a remove touch nothing that isn't ours.</summary>
-        const string StateFile = "evtanix_install.txt";
+        public const string StateFile = "evtanix_install.txt";
 
         /// <summary>A file the updater has not finished writing.</summary>
         const string PartExt = ".part";

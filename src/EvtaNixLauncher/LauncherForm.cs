@@ -1022,7 +1022,7 @@ namespace EvtaNix.Launcher
         {
             using (var bmp = new Bitmap(shot.Width, shot.Height))
             {
-                shot.DrawToBitmap(bmp, new Rectangle(Point.Empty, shot.Size));
+                Theme.DrawToBitmap(shot, bmp, new Rectangle(Point.Empty, shot.Size));
                 bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             }
         }

@@ -212,7 +212,7 @@ namespace EvtaNix.Launcher
                 Size sz = f.Size;   // the whole window; the client area is cut out of it
                 using (var src = new Bitmap(sz.Width, sz.Height))
                 {
-                    f.DrawToBitmap(src, new Rectangle(Point.Empty, sz));
+                    Theme.DrawToBitmap(f, src, new Rectangle(Point.Empty, sz));
                     RECT win2; GetWindowRect(f.Handle, out win2);
                     var at = f.PointToScreen(Point.Empty);
                     int ox = at.X - win2.L, oy = at.Y - win2.T;

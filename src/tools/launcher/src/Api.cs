@@ -61,7 +61,7 @@ namespace EvtaNix.Launcher
 
         // The reply popup. Returns the live conversations the server still thinks
         // are this player's business.
-        public static async Task<(bool ok, string err, List<Dictionary<string, object>> tickets)> Tickets(string api, string ticket)
+        public static async Task<(bool Ok, string Error, List<Dictionary<string, object>> Tickets)> Tickets(string api, string ticket)
         {
             try
             {
@@ -95,7 +95,7 @@ namespace EvtaNix.Launcher
         }
 
         // The new account agreement on the register page comes from the server.
-        public static async Task<(bool ok, string err, string text, string hash, string name)> Agreement(string api, string ticket)
+        public static async Task<(bool Ok, string Error, string Text, string Version, string Name)> Agreement(string api, string ticket)
         {
             try
             {
@@ -109,7 +109,7 @@ namespace EvtaNix.Launcher
             catch { return (false, "Can't reach the EvtaNix servers right now.", "", "", ""); }
         }
 
-        public static async Task<(bool ok, string err)> AgreementAnswer(string api, string ticket, string hash, bool agree, string version)
+        public static async Task<(bool Ok, string Error)> AgreementAnswer(string api, string ticket, string hash, bool agree, string version)
         {
             try
             {
