@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.IO;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -8,24 +9,25 @@ namespace EvtaNix.Launcher.Tests
     public class WindowTests
     {
         [Fact]
-        public void FitShrinksTheFontUntilTheTextFitsButNotBelowSixtyPercent()
+        public void FitShrinksTheFontUntilTheTextFitsButNotBelowSixtyPercent() => Window.OnUi(async () =>
         {
             Theme.Scale = 1f;
             var label = new Label { Size = new Size(120, 22), Font = Theme.Font(12), Text = "" };
             Theme.Fit(label);
-            Assert.Equal(16f, label.Font.Size, 1);
+            Assert.Equal(12f, label.Font.Size, 1);
 
             label.Text = "GALACTIC CONTROL";           // too wide at 12 pt, fits smaller
             Assert.True(Theme.TextFits(label));
-            Assert.InRange(label.Font.Size, 16f * 0.6f, 15.9f);
+            Assert.InRange(label.Font.Size, 12f * 0.6f, 11.9f);
 
             label.Text = new string('W', 80);         // can't fit: stops at 60 %
             Assert.False(Theme.TextFits(label));
-            Assert.Equal(16f * 0.6f, label.Font.Size, 1);
+            Assert.Equal(12f * 0.6f, label.Font.Size, 1);
 
             label.Text = "OK";                         // a short text gets the full size back
-            Assert.Equal(16f, label.Font.Size, 1);
-        }
+            Assert.Equal(12f, label.Font.Size, 1);
+            await Task.Yield();
+        });
 
         [Fact]
         public void UiTestDrawsEveryScreenAndReportsTextsThatDontFit()

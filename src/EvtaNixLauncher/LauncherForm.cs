@@ -563,6 +563,7 @@ namespace EvtaNix.Launcher
             foreach (var c in new Control[] { charLine, controlHead, controlBar, controlLine, dailyLine, friendsHead, friendsLine })
                 c.Visible = !on && !banned;
             banBox.Visible = banned;
+            if (!on) status.SendToBack();   // it shares its place with the friends line
             header.Text = on ? "ACCOUNT LOGIN" : "LOGGED IN";
             if (!banned) return;
             banReason.Text = string.IsNullOrWhiteSpace(login.BanReason) ? "No reason was given." : login.BanReason.Trim();
@@ -592,7 +593,7 @@ namespace EvtaNix.Launcher
             RunUpdate();
         }
 
-        private void ShowError(string s) { status.ForeColor = Theme.Error; status.Text = s; }
+        private void ShowError(string s) { status.ForeColor = Theme.Error; status.Text = s; status.BringToFront(); }
 
         private void SetPlay()
         {

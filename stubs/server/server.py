@@ -211,7 +211,11 @@ class Handler(BaseHTTPRequestHandler):
             out["signedIn"] = True
             out.update(play_state(d, acc))
             if acc.get("character"):
-                out["me"] = dict(acc["character"], **acc.get("me", {}))
+                me = {"rank": 1, "aoe": 0, "certs": 0, "streak": 0, "boardKnown": False, "claimedToday": False,
+                      "dayResetIn": DAY - now % DAY, "friends": 0, "friendsOnline": []}
+                me.update(acc["character"])
+                me.update(acc.get("me", {}))
+                out["me"] = me
         return out
 
     def tickets_of(self, d, acc):
