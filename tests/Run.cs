@@ -23,13 +23,24 @@ namespace EvtaNix.Launcher.Tests
             return d;
         }
 
-        /// <summary>Runs the launcher with these arguments; its exit code and what it printed.</summary>
-        public static (int code, string output) Launcher(string args, Dictionary<string, string> env = null,
-            string exe = null, int seconds = 120)
+        /// <summary>A copy of the built launcher in a folder of its own, so its launcher.cfg is its own.</summary>
+        public static string Copy(string dir = null)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + (exe ?? LauncherExe) + "\" " + args)
+            dir = dir ?? NewDir();
+            Directory.CreateDirectory(dir);
+            foreach (string f in new[] { "EvtaNixLauncher.exe", "EvtaNixLauncher.exe.config", "libevtawin32.so" })
+                File.Copy(Path.Combine(Path.GetDirectoryName(LauncherExe), f), Path.Combine(dir, f), true);
+            return Path.Combine(dir, "EvtaNixLauncher.exe");
+        }
+
+        /// <summary>Runs the launcher (by default a fresh copy) with these arguments; its exit code and what it printed.</summary>
+        public static (int code, string output) Launcher(string args, Dictionary<string, string> env = null,
+            string exe = null, int seconds = 120, bool capture = true)
+        {
+            // A launcher that starts another copy hands it its output: don't capture that, or wait for the copy too.
+            var psi = new ProcessStartInfo("mono", "\"" + (exe ?? Copy()) + "\" " + args)
             {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                UseShellExecute = false, RedirectStandardOutput = capture, RedirectStandardError = capture,
                 WorkingDirectory = Path.GetTempPath(),
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -37,6 +48,7 @@ namespace EvtaNix.Launcher.Tests
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             using (var p = Process.Start(psi))
             {
+                if (!capture) return (p.WaitForExit(seconds * 1000) ? p.ExitCode : -1, "");
                 var err = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();
                 if (!p.WaitForExit(seconds * 1000)) { p.Kill(); throw new TimeoutException("launcher " + args); }
