@@ -101,10 +101,10 @@ namespace EvtaNix.Launcher
         /// <summary>True if <paramref name="child"/> is the folder <paramref name="parent"/> or inside it.</summary>
         public static bool Inside(string child, string parent)
         {
-            return Norm(child).StartsWith(Norm(parent) + "\\", StringComparison.OrdinalIgnoreCase);
+            return Norm(child).StartsWith(Norm(parent) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
-        static string Norm(string p) { try { return Path.GetFullPath(p).TrimEnd('\\'); } catch (Exception) { return p.TrimEnd('\\'); } }
+        static string Norm(string p) { try { return Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar); } catch (Exception) { return p.TrimEnd(Path.DirectorySeparatorChar); } }
         static bool Safe(string rel) { return rel.Length > 0 && !rel.Contains("..") && !rel.Contains(':') && !Path.IsPathRooted(rel.Replace('/', '\\')); }
         static string Full(string dir, string rel) { return Path.Combine(dir, rel.Replace('/', '\\')); }
 

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 
 namespace EvtaNix.Launcher.Tests
 {
@@ -35,24 +37,29 @@ namespace EvtaNix.Launcher.Tests
 
         /// <summary>Runs the launcher (by default a fresh copy) with these arguments; its exit code and what it printed.</summary>
         public static (int code, string output) Launcher(string args, Dictionary<string, string> env = null,
-            string exe = null, int seconds = 120, bool capture = true)
+            string exe = null, int seconds = 120)
         {
-            // A launcher that starts another copy hands it its output: don't capture that, or wait for the copy too.
             var psi = new ProcessStartInfo("mono", "\"" + (exe ?? Copy()) + "\" " + args)
             {
-                UseShellExecute = false, RedirectStandardOutput = capture, RedirectStandardError = capture,
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
                 WorkingDirectory = Path.GetTempPath(),
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
-            using (var p = Process.Start(psi))
+            var output = new StringBuilder();
+            using (var p = new Process { StartInfo = psi })
             {
-                if (!capture) return (p.WaitForExit(seconds * 1000) ? p.ExitCode : -1, "");
-                var err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd();
+                // Read as it comes: a copy the launcher starts keeps the pipes open after the launcher is done.
+                DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                p.OutputDataReceived += add;
+                p.ErrorDataReceived += add;
+                p.Start();
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 if (!p.WaitForExit(seconds * 1000)) { p.Kill(); throw new TimeoutException("launcher " + args); }
-                return (p.ExitCode, output + err.Result);
+                Thread.Sleep(200);
+                lock (output) return (p.ExitCode, output.ToString());
             }
         }
     }

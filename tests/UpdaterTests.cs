@@ -249,7 +249,7 @@ namespace EvtaNix.Launcher.Tests
             {
                 try
                 {
-                    var r = Run.Launcher("--noinstall --api=" + server.Url + " --gamedir=" + Game(dir), exe: exe, capture: false);
+                    var r = Run.Launcher("--noinstall --api=" + server.Url + " --gamedir=" + Game(dir), exe: exe);
                     Assert.Equal(0, r.code);
                     Assert.Equal(Updater.HashFile(dir + "/offered.exe", null, CancellationToken.None), Updater.HashFile(exe, null, CancellationToken.None));
                     for (int i = 0; i < 100 && File.Exists(dir + "/app/EvtaNixLauncher.old"); i++) Thread.Sleep(100);

@@ -81,10 +81,4 @@ namespace EvtaNix.Launcher
             return "";
         }
     }
-
-    internal static class Signature
-    {
-        public static bool HasSignature(string path) { throw new NotImplementedException(); }
-        public static string Signer(string path) { throw new NotImplementedException(); }
-    }
 }
