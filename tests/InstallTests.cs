@@ -72,7 +72,8 @@ namespace EvtaNix.Launcher.Tests
         [Fact]
         public void InstallReasonNamesDownloadsTheDesktopAndTemporaryFoldersOnly()
         {
-            string downloads = Run.NewDir(), here = Path.Combine(Run.Repo, "tests", "obj", "reason");
+            // An ordinary folder: not temporary (the checkout itself may be), not Downloads, not the desktop.
+            string downloads = Run.NewDir(), here = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "evtanix-reason-test");
             Environment.SetEnvironmentVariable("XDG_DOWNLOAD_DIR", downloads);
             string Reason(string folder)
             {
