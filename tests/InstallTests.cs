@@ -51,7 +51,7 @@ namespace EvtaNix.Launcher.Tests
             File.Copy(Run.LauncherExe, exe);
             string game = Path.Combine(home, "game");
             var r = Run.Launcher("--screenshot=" + home + "/s.png --api=http://127.0.0.1:9 --gamedir=" + game, User(home), exe);
-            Assert.Equal(0, r.code);
+            Assert.True(r.code == 0, r.output);
             string entry = Entry(home);
             Assert.Contains("EvtaNix Launcher", File.ReadAllText(entry));      // written by the installed copy's start
 
@@ -61,7 +61,7 @@ namespace EvtaNix.Launcher.Tests
             File.WriteAllLines(Path.Combine(game, "evtanix_install.txt"), new[] { "version 0.6.0",
                 Updater.HashFile(Path.Combine(game, "Content", "a.pak"), null, default) + " 1 0 Content/a.pak" });
             r = Run.Launcher("--uninstall --yes --removegame --gamedir=" + game, User(home), exe);
-            Assert.Equal(0, r.code);
+            Assert.True(r.code == 0, r.output);
             Assert.Contains("uninstalled: launcher folder " + Programs(home) + ", game files removed 2", r.output);
             Assert.False(File.Exists(entry));
             Assert.Equal(new[] { Path.Combine(game, "mine.txt") }, Directory.GetFileSystemEntries(game));
