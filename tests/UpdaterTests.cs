@@ -256,7 +256,7 @@ namespace EvtaNix.Launcher.Tests
                     Assert.False(File.Exists(dir + "/app/EvtaNixLauncher.old"));      // the new copy cleaned up
                     Assert.Contains("/api/launcher/download", server.Log);
                 }
-                finally { System.Diagnostics.Process.Start("pkill", "-f \"--updated=" + exe + "\"").WaitForExit(); }
+                finally { System.Diagnostics.Process.Start("pkill", "-f -- \"--updated=" + exe + "\"").WaitForExit(); }
             }
         }
 
