@@ -79,6 +79,15 @@ namespace EvtaNix.Launcher.Tests
                     Assert.Contains("email=pilot@evtanix.test", File.ReadAllText(Path.Combine(dir, "launcher.cfg")));
                     Assert.Contains("\"hwid\": \"" + Device.Hwid + "\"", server.Log);
 
+                    // Maintenance stops a logged-in player until it ends.
+                    async Task Info() => Call(form, "ShowInfo", await EvtaNix.Launcher.Api.Info(server.Url, Get<LoginResult>(form, "login").Ticket));
+                    server.Edit("\"maintenance\": false", "\"maintenance\": true");
+                    await Info();
+                    Assert.Equal("MAINTENANCE", Text(form, "playBtn"));
+                    server.Edit("\"maintenance\": true", "\"maintenance\": false");
+                    await Info();
+                    Assert.Equal("PLAY", Text(form, "playBtn"));
+
                     Call(form, "DoLogout");
                     Assert.Equal("ACCOUNT LOGIN", Text(form, "header"));
                     Assert.True(Get<Control>(form, "loginBtn").Visible);
