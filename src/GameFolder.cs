@@ -169,7 +169,7 @@ namespace EvtaNix.Launcher
             }
             catch (Exception ex) { return (false, "Couldn't move the game: " + ex.Message); }
             o.GameDir = to;
-            o.SaveGameDir(Same(to, "C:\\MIRONIA\\EvtaNix") ? null : to);
+            o.SaveGameDir(Same(to, Options.DefaultGameDir) ? null : to);
             return (true, message);
         }
 

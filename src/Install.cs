@@ -109,7 +109,7 @@ namespace EvtaNix.Launcher
             var lines = File.Exists(from) ? File.ReadAllLines(from) : new string[0];
             var keep = new System.Collections.Generic.List<string>(lines);
             keep.RemoveAll(l => l.TrimStart().StartsWith("gamedir=", StringComparison.OrdinalIgnoreCase));   // a wrong remembered folder must not travel
-            if (!GameFolder.Same(o.GameDir, "C:\\MIRONIA\\EvtaNix")) keep.Add("gamedir=" + Path.GetFullPath(o.GameDir));
+            if (!GameFolder.Same(o.GameDir, Options.DefaultGameDir)) keep.Add("gamedir=" + Path.GetFullPath(o.GameDir));
             if (keep.Count > 0) File.WriteAllLines(cfg, keep);
         }
 
