@@ -15,6 +15,11 @@ namespace EvtaNix.Launcher.Tests
     {
         static string Game(string dir) => Path.Combine(dir, "game");
 
+        // The game stand-in installed in dir/game, as a login's update installs it.
+        static void InstallGame(Server server, string dir, string exe = null) =>
+            Run.Launcher("--selftest --email=pilot@evtanix.test --api=" + server.Url + " --gamedir=" + Game(dir),
+                new Dictionary<string, string> { { "BS_TEST_PASSWORD", "alpha-pass" } }, exe);
+
         [Fact]
         public void SelfTestLogsInUpdatesTheGameAndNamesThePlayCommandLine()
         {
@@ -151,8 +156,7 @@ namespace EvtaNix.Launcher.Tests
             using (var server = new Server())
             {
                 string dir = Run.NewDir();
-                Run.Launcher("--selftest --email=pilot@evtanix.test --api=" + server.Url + " --gamedir=" + Game(dir),
-                    new Dictionary<string, string> { { "BS_TEST_PASSWORD", "alpha-pass" } });
+                InstallGame(server, dir);
                 File.Delete(Path.Combine(Game(dir), "EvtaNix.exe.config"));
                 var online = Run.Launcher("--prestart --api=" + server.Url + " --gamedir=" + Game(dir));
                 Assert.Equal(0, online.code);
@@ -222,8 +226,7 @@ namespace EvtaNix.Launcher.Tests
             using (var server = new Server())
             {
                 string dir = Run.NewDir();
-                Run.Launcher("--selftest --email=pilot@evtanix.test --api=" + server.Url + " --gamedir=" + Game(dir),
-                    new Dictionary<string, string> { { "BS_TEST_PASSWORD", "alpha-pass" } });
+                InstallGame(server, dir);
                 File.WriteAllText(Path.Combine(Game(dir), "notes.txt"), "not the game's");
                 var moved = Run.Launcher("--movegame=" + dir + "/moved --gamedir=" + Game(dir));
                 Assert.Equal(0, moved.code);
@@ -267,8 +270,7 @@ namespace EvtaNix.Launcher.Tests
             {
                 string dir = Run.NewDir();
                 string exe = Run.Copy(dir + "/app");
-                Run.Launcher("--selftest --email=pilot@evtanix.test --api=" + server.Url + " --gamedir=" + Game(dir),
-                    new Dictionary<string, string> { { "BS_TEST_PASSWORD", "alpha-pass" } }, exe);
+                InstallGame(server, dir, exe);
                 var r = Run.Launcher("--screenshot=" + dir + "/s.png --settings --settingsmove=" + dir + "/there --api=" + server.Url + " --gamedir=" + Game(dir), exe: exe);
                 Assert.Equal(0, r.code);
                 Assert.True(File.Exists(dir + "/there/EvtaNix.exe"));
