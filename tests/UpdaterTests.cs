@@ -198,6 +198,7 @@ namespace EvtaNix.Launcher.Tests
                 server.Dispose();
                 File.Delete(Path.Combine(Game(dir), "EvtaNix.exe.config"));
                 await CallAsync(form, "DoPlay");
+                await Task.Delay(500);      // the window handles what is queued for it
                 Assert.StartsWith("EvtaNix can't start: 1 game file is damaged or missing (EvtaNix.exe.config)", Text(form, "progressText"));
                 Assert.Equal(2, File.ReadAllLines(launched).Length);
             });

@@ -106,9 +106,9 @@ namespace EvtaNix.Launcher
         {
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)))
             {
-                var r = await Http.GetAsync(api + "/api/launcher/manifest", cts.Token);
+                var r = await Http.GetAsync(api + "/api/launcher/manifest", cts.Token).ConfigureAwait(false);
                 r.EnsureSuccessStatusCode();
-                var d = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(await r.Content.ReadAsStringAsync());
+                var d = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(await r.Content.ReadAsStringAsync().ConfigureAwait(false));
                 string S(Dictionary<string, object> o, string k) => o.TryGetValue(k, out object v) && v != null ? Convert.ToString(v) : "";
                 var m = new Manifest { Version = S(d, "version"), LauncherVersion = S(d, "launcherVersion"), LauncherHash = S(d, "launcherHash").ToLowerInvariant() };
                 if (S(d, "exe").Length > 0) m.Exe = S(d, "exe");
@@ -165,27 +165,32 @@ namespace EvtaNix.Launcher
             var kept = new Dictionary<string, Installed>(StringComparer.OrdinalIgnoreCase);
             var need = new List<ManifestFile>();
             var result = new UpdateResult();
-            foreach (var f in m.Files)
+            // The check pass and its hashing run off the caller's thread: its progress reaches a window before the
+            // result does, and the window doesn't freeze while large files are hashed.
+            await Task.Run(() =>
             {
-                ct.ThrowIfCancellationRequested();
-                progress?.Report(new UpdateProgress { Text = "Checking game files... " + (result.Checked + 1) + " / " + m.Files.Count, Fraction = (double)result.Checked / m.Files.Count });
-                var fi = new FileInfo(Full(f.Path));
-                state.TryGetValue(f.Path, out Installed row);
-                bool ok = fi.Exists && !ForceRehash && row != null && row.Hash == f.Sha256
-                    && row.Size == fi.Length && row.Ticks == fi.LastWriteTimeUtc.Ticks;
-                if (!ok && fi.Exists)
+                foreach (var f in m.Files)
                 {
-                    ok = HashFile(fi.FullName, null, ct) == f.Sha256;
-                    result.HashedBytes += fi.Length;
+                    ct.ThrowIfCancellationRequested();
+                    progress?.Report(new UpdateProgress { Text = "Checking game files... " + (result.Checked + 1) + " / " + m.Files.Count, Fraction = (double)result.Checked / m.Files.Count });
+                    var fi = new FileInfo(Full(f.Path));
+                    state.TryGetValue(f.Path, out Installed row);
+                    bool ok = fi.Exists && !ForceRehash && row != null && row.Hash == f.Sha256
+                        && row.Size == fi.Length && row.Ticks == fi.LastWriteTimeUtc.Ticks;
+                    if (!ok && fi.Exists)
+                    {
+                        ok = HashFile(fi.FullName, null, ct) == f.Sha256;
+                        result.HashedBytes += fi.Length;
+                    }
+                    result.Checked++;
+                    if (ok) kept[f.Path] = new Installed { Hash = f.Sha256, Size = fi.Length, Ticks = fi.LastWriteTimeUtc.Ticks };
+                    else
+                    {
+                        need.Add(f);
+                        if (row != null && row.Hash == f.Sha256) result.Restored.Add(f.Path);   // installed, then lost or changed
+                    }
                 }
-                result.Checked++;
-                if (ok) kept[f.Path] = new Installed { Hash = f.Sha256, Size = fi.Length, Ticks = fi.LastWriteTimeUtc.Ticks };
-                else
-                {
-                    need.Add(f);
-                    if (row != null && row.Hash == f.Sha256) result.Restored.Add(f.Path);   // installed, then lost or changed
-                }
-            }
+            }).ConfigureAwait(false);
             if (checkOnly)
             {
                 if (need.Count > 0) throw new DamagedFilesException(need.Select(f => f.Path).ToList());
@@ -203,7 +208,7 @@ namespace EvtaNix.Launcher
                     {
                         done = before + n;
                         progress?.Report(new UpdateProgress { Text = text + Mb(done) + " of " + Mb(total), Fraction = total > 0 ? (double)done / total : -1 });
-                    }, ct);
+                    }, ct).ConfigureAwait(false);
                 var fi = new FileInfo(Full(f.Path));
                 kept[f.Path] = new Installed { Hash = f.Sha256, Size = fi.Length, Ticks = fi.LastWriteTimeUtc.Ticks };
                 result.Downloaded++;
@@ -233,25 +238,25 @@ namespace EvtaNix.Launcher
         {
             string part = path + ".part";
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var r = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct))
+            using (var r = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
             {
                 r.EnsureSuccessStatusCode();
-                using (var src = await r.Content.ReadAsStreamAsync())
+                using (var src = await r.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (var dst = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     var buf = new byte[64 << 10];
                     var clock = Stopwatch.StartNew();
                     long got = 0, sinceClock = 0;
                     int n;
-                    while ((n = await src.ReadAsync(buf, 0, buf.Length, ct)) > 0)
+                    while ((n = await src.ReadAsync(buf, 0, buf.Length, ct).ConfigureAwait(false)) > 0)
                     {
-                        await dst.WriteAsync(buf, 0, n, ct);
+                        await dst.WriteAsync(buf, 0, n, ct).ConfigureAwait(false);
                         got += n;
                         sinceClock += n;
                         received(got);
                         if (Paused)
                         {
-                            while (Paused) await Task.Delay(200, ct);
+                            while (Paused) await Task.Delay(200, ct).ConfigureAwait(false);
                             clock.Restart(); sinceClock = 0;
                         }
                         long limit = LimitKBps;
@@ -259,7 +264,7 @@ namespace EvtaNix.Launcher
                         {
                             // Sleep until the bytes so far took as long as the limit allows.
                             double ahead = sinceClock / (limit * 1024.0) - clock.Elapsed.TotalSeconds;
-                            if (ahead > 0) await Task.Delay(TimeSpan.FromSeconds(ahead), ct);
+                            if (ahead > 0) await Task.Delay(TimeSpan.FromSeconds(ahead), ct).ConfigureAwait(false);
                         }
                     }
                 }
@@ -283,18 +288,18 @@ namespace EvtaNix.Launcher
             IProgress<UpdateProgress> progress, CancellationToken ct)
         {
             Manifest m = null;
-            try { m = await GetManifest(15); }
+            try { m = await GetManifest(15).ConfigureAwait(false); }
             catch (Exception) when (!ct.IsCancellationRequested) { }
             var clock = Stopwatch.StartNew();
             if (m != null)
             {
-                var r = await Update(m, progress, ct);
+                var r = await Update(m, progress, ct).ConfigureAwait(false);
                 return (m, r, false, clock.Elapsed.TotalSeconds);
             }
             var local = new Manifest { Version = InstalledVersion(gameDir), Exe = known?.Exe ?? "EvtaNix.exe" };
             foreach (var row in ReadState())
                 local.Files.Add(new ManifestFile { Path = row.Key, Size = row.Value.Size, Sha256 = row.Value.Hash });
-            var offline = await Update(local, progress, ct, true, true);
+            var offline = await Update(local, progress, ct, true, true).ConfigureAwait(false);
             return (local, offline, true, clock.Elapsed.TotalSeconds);
         }
 
@@ -302,13 +307,13 @@ namespace EvtaNix.Launcher
         public async Task<bool> SelfUpdate(Manifest m, IProgress<UpdateProgress> progress)
         {
             string exe = Options.ExePath;
-            string reason = UpdateReason(m, HashFile(exe, null, CancellationToken.None));
+            string reason = UpdateReason(m, await Task.Run(() => HashFile(exe, null, CancellationToken.None)).ConfigureAwait(false));
             if (reason == null) return false;
             progress?.Report(new UpdateProgress { Text = "Updating the launcher: " + reason + "...", Fraction = -1 });
             string dir = Path.GetDirectoryName(exe);
             string fresh = Path.Combine(dir, "EvtaNixLauncher.exe.new"), old = Path.Combine(dir, "EvtaNixLauncher.old");
             await Download(api + "/api/launcher/download", fresh, m.LauncherHash,
-                n => progress?.Report(new UpdateProgress { Text = "Updating the launcher... " + Mb(n), Fraction = -1 }), CancellationToken.None);
+                n => progress?.Report(new UpdateProgress { Text = "Updating the launcher... " + Mb(n), Fraction = -1 }), CancellationToken.None).ConfigureAwait(false);
             if (File.Exists(old)) File.Delete(old);
             File.Move(exe, old);          // a running exe can be renamed, not overwritten
             File.Move(fresh, exe);
