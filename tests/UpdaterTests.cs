@@ -103,6 +103,30 @@ namespace EvtaNix.Launcher.Tests
         }
 
         [Fact]
+        public async Task AStoppedUpdateKeepsTheRowsOfWhatItDidNotFinish()
+        {
+            var (server, files) = Files(("a.pak", 200000), ("b.pak", 200000), ("c.pak", 1000));
+            using (server)
+            {
+                string game = Game(Run.NewDir());
+                var up = new Updater(server.Url, game);
+                await up.Update(await up.GetManifest(10), null, CancellationToken.None);
+
+                // A new version changes a and b and drops c; the update stops as b's download begins.
+                foreach (string f in new[] { "a.pak", "b.pak" }) File.AppendAllText(Path.Combine(files, f), "0.7");
+                File.Delete(Path.Combine(files, "c.pak"));
+                var m = await up.GetManifest(10);
+                var stop = new CancellationTokenSource();
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => up.Update(m,
+                    new SyncProgress(p => { if (p.Text.StartsWith("Downloading game files... 2")) stop.Cancel(); }), stop.Token));
+
+                var r = await up.Update(await up.GetManifest(10), null, CancellationToken.None);
+                Assert.Equal((1, 1), (r.Downloaded, r.Deleted));
+                Assert.False(File.Exists(Path.Combine(game, "c.pak")));
+            }
+        }
+
+        [Fact]
         public async Task DownloadsAreCheckedAndKeepToPauseTheLimitAndCancel()
         {
             var (server, files) = Files(("a.pak", 300000));

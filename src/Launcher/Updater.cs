@@ -198,6 +198,12 @@ namespace EvtaNix.Launcher
             }
 
             var order = m.Files.Select(f => f.Path).ToList();
+            // Until the update completes, the state file keeps the old version and the old rows of what isn't done
+            // yet, so a stopped update still lets the next one, a remove or a move find every file it installed.
+            string oldVersion = InstalledVersion(gameDir);
+            var partial = new Dictionary<string, Installed>(state, StringComparer.OrdinalIgnoreCase);
+            foreach (var k in kept) partial[k.Key] = k.Value;
+            var partialOrder = order.Union(state.Keys, StringComparer.OrdinalIgnoreCase).ToList();
             long total = need.Sum(f => f.Size), done = 0;
             foreach (var f in need)
             {
@@ -210,10 +216,10 @@ namespace EvtaNix.Launcher
                         progress?.Report(new UpdateProgress { Text = text + Mb(done) + " of " + Mb(total), Fraction = total > 0 ? (double)done / total : -1 });
                     }, ct).ConfigureAwait(false);
                 var fi = new FileInfo(Full(f.Path));
-                kept[f.Path] = new Installed { Hash = f.Sha256, Size = fi.Length, Ticks = fi.LastWriteTimeUtc.Ticks };
+                kept[f.Path] = partial[f.Path] = new Installed { Hash = f.Sha256, Size = fi.Length, Ticks = fi.LastWriteTimeUtc.Ticks };
                 result.Downloaded++;
                 result.Bytes += fi.Length;
-                if (!localOnly) WriteState(m.Version, order, kept);    // a stopped update keeps what it finished
+                if (!localOnly) WriteState(oldVersion, partialOrder, partial);    // a stopped update keeps what it finished
             }
             if (!localOnly)
             {
