@@ -95,6 +95,7 @@ namespace EvtaNix.Launcher.Tests
 
                     await Login("rookie@evtanix.test", "alpha-pass");
                     Assert.Equal("No character yet: you create one when the game starts.", Text(form, "charLine"));
+                    Assert.Equal(("", "FRIENDS ONLINE", ""), (Text(form, "dailyLine"), Text(form, "friendsHead"), Text(form, "friendsLine")));
                     Call(form, "DoLogout");
 
                     await Login("appeal@evtanix.test", "alpha-pass");

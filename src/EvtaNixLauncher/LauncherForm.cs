@@ -1192,6 +1192,8 @@ namespace EvtaNix.Launcher
             ready = false;
             updateFailed = false;
             status.Text = "";
+            dailyLine.Text = friendsLine.Text = "";     // an account without a character gets no lines to replace them
+            friendsHead.Text = "FRIENDS ONLINE";
             ShowLoginPanel(true);
             password.Focus();
             progressText.Text = "Log in to check for updates.";
