@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 using static EvtaNix.Launcher.Tests.Window;
 
@@ -207,8 +208,10 @@ namespace EvtaNix.Launcher.Tests
                 await LogIn(form, "pilot@evtanix.test", "alpha-pass");
                 Assert.Equal("PLAY", Text(form, "playBtn"));
                 string launched = Path.Combine(Game(dir), "launched.txt");
+                Call(form, "OpenNews", server.Url + "/news/14");      // Mono can't open the browser: the status line says so
                 await CallAsync(form, "DoPlay");
                 Assert.Equal("Ready to play.", Text(form, "progressText"));
+                Assert.True(form.Controls.GetChildIndex(Get<Control>(form, "status")) > form.Controls.GetChildIndex(Get<Control>(form, "friendsLine")));
                 Assert.Contains("runtime=14.40.33810.0", File.ReadAllText(Path.Combine(dir, "launcher.cfg")));
                 string line = File.ReadAllLines(launched).Single();
                 Assert.Contains("-BSTicket=" + Get<LoginResult>(form, "login").Ticket + " -BSServer=127.0.0.1:7777 -BSApi=" + server.Url

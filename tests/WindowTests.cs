@@ -26,6 +26,10 @@ namespace EvtaNix.Launcher.Tests
 
             label.Text = "OK";                         // a short text gets the full size back
             Assert.Equal(12f, label.Font.Size, 1);
+
+            label.AutoSize = true;                     // grows to its text: keeps the full size
+            label.Text = "MY TICKETS (1 NEW)";
+            Assert.Equal(12f, label.Font.Size, 1);
             await Task.Yield();
         });
 

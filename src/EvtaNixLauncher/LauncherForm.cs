@@ -369,6 +369,7 @@ namespace EvtaNix.Launcher
             Controls.Add(loginBtn);
 
             status = MakeLabel("", 56, 402, 296, 34, 9.5f, Theme.Error);
+            status.TextChanged += (s, e) => { if (status.Text.Length == 0) status.SendToBack(); };   // empty, it must not hide the friends line
 
             registerLink = new LinkLabel
             {
