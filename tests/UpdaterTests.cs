@@ -36,8 +36,17 @@ namespace EvtaNix.Launcher.Tests
                 Assert.Contains("play: \"" + Game(dir) + "/EvtaNix.exe\" -BSTicket=", first.output);
                 Assert.Contains(" -BSServer=127.0.0.1:7777 -BSApi=" + server.Url, first.output);
                 Assert.Equal("version 0.6.0", File.ReadLines(Path.Combine(Game(dir), "evtanix_install.txt")).First());
+                // Changed in place with its size and time kept: only --verify rehashes it.
+                string config = Path.Combine(Game(dir), "EvtaNix.exe.config");
+                var time = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);   // whole seconds: every file system keeps them
+                File.SetLastWriteTimeUtc(config, time);
                 Assert.Contains("checked 2, downloaded 0, deleted 0", Run.Launcher(args, env).output);
-                Assert.Contains("checked 2, downloaded 0, deleted 0", Run.Launcher(args + " --verify", env).output);
+                var bytes = File.ReadAllBytes(config);
+                bytes[0] ^= 0x20;
+                File.WriteAllBytes(config, bytes);
+                File.SetLastWriteTimeUtc(config, time);
+                Assert.Contains("checked 2, downloaded 0, deleted 0", Run.Launcher(args, env).output);
+                Assert.Contains("checked 2, downloaded 1, deleted 0", Run.Launcher(args + " --verify", env).output);
                 env["BS_TEST_PASSWORD"] = "wrong";
                 var refused = Run.Launcher(args, env);
                 Assert.Equal(2, refused.code);
@@ -254,13 +263,15 @@ namespace EvtaNix.Launcher.Tests
             using (var server = new Server())
             {
                 string dir = Run.NewDir();
-                InstallGame(server, dir);
+                string exe = Run.Copy(dir + "/app");
+                InstallGame(server, dir, exe);
                 File.WriteAllText(Path.Combine(Game(dir), "notes.txt"), "not the game's");
-                var moved = Run.Launcher("--movegame=" + dir + "/moved --gamedir=" + Game(dir));
+                var moved = Run.Launcher("--movegame=" + dir + "/moved --gamedir=" + Game(dir), exe: exe);
                 Assert.Equal(0, moved.code);
                 Assert.Contains("ok: Done: EvtaNix was moved to the new folder.", moved.output);
                 Assert.True(File.Exists(dir + "/moved/EvtaNix.exe") && File.Exists(dir + "/moved/evtanix_install.txt"));
                 Assert.Equal(new[] { Path.Combine(Game(dir), "notes.txt") }, Directory.GetFiles(Game(dir)));
+                Assert.Contains("gamedir=" + dir + "/moved", File.ReadAllLines(dir + "/app/launcher.cfg"));
 
                 var copied = Run.Launcher("--movegame=" + dir + "/copied --movecopy --gamedir=" + dir + "/moved");
                 Assert.Contains("last progress: Copying the game to " + dir + "/copied...", copied.output);

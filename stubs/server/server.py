@@ -5,8 +5,8 @@ Not the real server: a small one that answers every endpoint the launcher
 calls (src/tools/launcher/src/Api.cs, Updater, Crashes) from a data file, so
 the launcher's own code can run here. It reads the data file again on every
 request, so maintenance, the queue or gameOnline can be switched while the
-launcher runs. Login tickets, tickets sent, agreement answers and crash
-reports live in memory. Each request's payload is printed.
+launcher runs. Login tickets and tickets sent live in memory. Each
+request's payload is printed, agreement answers and crash reports with them.
 
     python3 stubs/server/server.py --port 8765 [--data FILE] [--files DIR] [--launcher FILE]
 """
@@ -30,8 +30,6 @@ sessions = {}        # login ticket -> account email
 tickets = []         # tickets sent, as MY TICKETS lists them, with the account's email
 last_ticket = {}     # email -> when a banned account last sent a ticket
 answered = {}        # ticket id -> when the server first saw its answer in the data file
-agreements = []      # agreement answers
-crashes = []         # crash reports
 
 
 def data():
@@ -61,7 +59,7 @@ def play_state(d, acc):
     """What login and info both say about the account's right to play."""
     st = d["status"]
     out = {"maintenance": st.get("maintenance", False), "maintenanceText": st.get("maintenanceText", ""),
-           "canPlay": not st.get("maintenance", False) or acc.get("staff", False),
+           "canPlay": not st.get("maintenance", False),
            "ticketWait": ticket_wait(acc)}
     if acc.get("banned"):
         out["banned"] = acc["banned"]
@@ -165,7 +163,6 @@ class Handler(BaseHTTPRequestHandler):
                     return self.send({"ok": False, "error": "Log in again."})
                 if body.get("hash") != current:
                     return self.send({"ok": False, "error": "The agreement changed. Read it again."})
-                agreements.append({"email": acc["email"], "answer": body.get("answer"), "version": body.get("version")})
                 return self.send({"ok": True})
             if self.path == "/api/launcher/ticket":
                 if acc is None:
@@ -180,7 +177,6 @@ class Handler(BaseHTTPRequestHandler):
                     last_ticket[acc["email"]] = time.time()
                 return self.send({"ok": True, "wait": ticket_wait(acc)})
             if self.path == "/api/launcher/crash":
-                crashes.append(body)
                 return self.send({"ok": True})
         self.send({"error": "not found"}, 404)
 

@@ -19,7 +19,6 @@ static const GUID FOLDERID_Downloads =
     { 0x374DE290, 0x123F, 0x4565, { 0x91, 0x64, 0x39, 0xC4, 0x92, 0x5E, 0x46, 0x7B } };
 
 #define E_FAIL ((int32_t)0x80004005)
-#define LOGPIXELSX 88
 #define LOGPIXELSY 90
 #define SWP_NOSIZE 0x1
 #define SWP_NOMOVE 0x2
@@ -80,8 +79,6 @@ int32_t GetDeviceCaps(void *hdc, int32_t index)
     s = DefaultScreen(d);
     if (index == LOGPIXELSY && DisplayHeightMM(d, s) > 0)
         return (int32_t)(DisplayHeight(d, s) * 25.4 / DisplayHeightMM(d, s) + 0.5);
-    if (index == LOGPIXELSX && DisplayWidthMM(d, s) > 0)
-        return (int32_t)(DisplayWidth(d, s) * 25.4 / DisplayWidthMM(d, s) + 0.5);
     return 0;
 }
 
