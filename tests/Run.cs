@@ -48,19 +48,21 @@ namespace EvtaNix.Launcher.Tests
             psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             var output = new StringBuilder();
-            using (var p = new Process { StartInfo = psi })
-            {
-                // Read as it comes: a copy the launcher starts keeps the pipes open after the launcher is done.
-                DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-                p.OutputDataReceived += add;
-                p.ErrorDataReceived += add;
-                p.Start();
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                if (!p.WaitForExit(seconds * 1000)) { p.Kill(); throw new TimeoutException("launcher " + args); }
-                Thread.Sleep(200);
-                lock (output) return (p.ExitCode, output.ToString());
-            }
+            var ended = new CountdownEvent(2);
+            var p = new Process { StartInfo = psi };
+            // Read as it comes: a copy the launcher starts keeps the pipes open after the launcher is done.
+            DataReceivedEventHandler add = (s, e) => { if (e.Data == null) ended.Signal(); else lock (output) output.AppendLine(e.Data); };
+            p.OutputDataReceived += add;
+            p.ErrorDataReceived += add;
+            p.Start();
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            if (!p.WaitForExit(seconds * 1000)) { p.Kill(); throw new TimeoutException("launcher " + args); }
+            int code = p.ExitCode;
+            // Closed only once both pipes have ended: Mono's reader, still running, would read the next file that gets
+            // the descriptor (a File.Copy then spins for ever on the bytes it lost).
+            if (ended.Wait(1000)) p.Dispose();
+            lock (output) return (code, output.ToString());
         }
     }
 }

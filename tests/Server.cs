@@ -14,6 +14,7 @@ namespace EvtaNix.Launcher.Tests
         public readonly string Url, Data;
         private readonly Process process;
         private readonly StringBuilder log = new StringBuilder();
+        private readonly ManualResetEventSlim ended = new ManualResetEventSlim();
 
         public Server(string files = null, string launcher = null)
         {
@@ -27,7 +28,7 @@ namespace EvtaNix.Launcher.Tests
             string args = "\"" + Path.Combine(Run.Repo, "stubs", "server", "server.py") + "\" --port " + port + " --data \"" + Data + "\""
                 + (files != null ? " --files \"" + files + "\"" : "") + (launcher != null ? " --launcher \"" + launcher + "\"" : "");
             process = Process.Start(new ProcessStartInfo("python3", args) { UseShellExecute = false, RedirectStandardOutput = true });
-            process.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
+            process.OutputDataReceived += (s, e) => { if (e.Data == null) ended.Set(); else lock (log) log.AppendLine(e.Data); };
             process.BeginOutputReadLine();
             for (int i = 0; i < 100 && !Log.Contains("stand-in on"); i++) Thread.Sleep(100);
         }
@@ -46,7 +47,7 @@ namespace EvtaNix.Launcher.Tests
         public void Dispose()
         {
             try { process.Kill(); } catch (Exception) { }
-            process.Dispose();
+            if (ended.Wait(5000)) process.Dispose();   // only once its output has ended: see Run.Launcher
         }
     }
 }
