@@ -38,6 +38,7 @@ namespace EvtaNix.Launcher
         private Manifest manifest;
         private bool updating, ready, updateFailed, gameRunning, loggingIn, installingRuntime, checkingFiles;
         private CancellationTokenSource updateCts;
+        private bool launcherUpdateFailed;
 
         private const string DiscordUrl = "https://discord.com/invite/example";
 
@@ -927,7 +928,7 @@ namespace EvtaNix.Launcher
                     if (await up.SelfUpdate(manifest, LauncherProgress()))
                     { Close(); return; }
                 }
-                catch (Exception) { progressText.Text = "Log in to check for updates."; bar.Value = 0; }
+                catch (Exception) { launcherUpdateFailed = true; progressText.Text = "Log in to check for updates."; bar.Value = 0; }
             }
 
             if (opts.Screenshot != null)
@@ -1031,6 +1032,8 @@ namespace EvtaNix.Launcher
 
         private IProgress<UpdateProgress> LauncherProgress() => new Progress<UpdateProgress>(p =>
         {
+            // Under Mono a report may arrive after the failure's line is shown.
+            if (launcherUpdateFailed) return;
             progressText.Text = p.Text;
             if (p.Fraction >= 0) bar.Value = p.Fraction;
         });
@@ -1227,7 +1230,7 @@ namespace EvtaNix.Launcher
                 // A cancelled run stops reporting its progress on screen.
                 var progress = new Progress<UpdateProgress>(p =>
                 {
-                    if (ct.IsCancellationRequested) return;
+                    if (ct.IsCancellationRequested || !updating) return;
                     progressText.Text = p.Text;
                     if (p.Fraction >= 0) bar.Value = p.Fraction;
                 });
@@ -1346,6 +1349,7 @@ namespace EvtaNix.Launcher
             var cancel = new CancellationTokenSource();
             var progress = new Progress<UpdateProgress>(p =>
             {
+                if (!checkingFiles) return;
                 progressText.Text = p.Text.StartsWith("Downloading") ? "Restoring game files: " + p.Text : p.Text;
                 if (p.Fraction >= 0) bar.Value = p.Fraction;
             });
