@@ -92,6 +92,9 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(code)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(body)))
+        # This server closes every connection after its answer; saying so keeps
+        # Mono's HttpClient from sending the next request down the closed one.
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(body)
 
@@ -101,6 +104,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(200)
         self.send_header("Content-Type", "application/octet-stream")
         self.send_header("Content-Length", str(os.path.getsize(path)))
+        self.send_header("Connection", "close")
         self.end_headers()
         with open(path, "rb") as f:
             while True:
