@@ -138,6 +138,30 @@ namespace EvtaNix.Launcher.Tests
         }
 
         [Fact]
+        public void LogOutWhileTheAgreementAnswerIsOnItsWayLeavesTheLoginPanel()
+        {
+            using (var server = new Server())
+            {
+                string dir = Run.NewDir();
+                Drive(Options(dir, server.Url, dir + "/game"), async form =>
+                {
+                    Get<TextBox>(form, "email").Text = "pilot@evtanix.test";
+                    Get<TextBox>(form, "password").Text = "alpha-pass";
+                    var login = CallAsync(form, "DoLogin");
+                    await Until(() => Application.OpenForms.OfType<AgreementForm>().Any());
+                    server.Pause(true);
+                    Click(Application.OpenForms.OfType<AgreementForm>().First().AgreeButton);
+                    await Until(() => Get<Form>(form, "agreementOpen") == null);     // the answer is on its way
+                    Call(form, "DoLogout");
+                    server.Pause(false);
+                    await login;
+                    Assert.Equal("ACCOUNT LOGIN", Text(form, "header"));
+                    Assert.Null(Get<LoginResult>(form, "login"));
+                });
+            }
+        }
+
+        [Fact]
         public void TicketsAreSentAndListedWithTheirNewAnswerAndABannedAccountWaitsADay()
         {
             using (var server = new Server())

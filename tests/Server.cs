@@ -44,6 +44,12 @@ namespace EvtaNix.Launcher.Tests
             File.WriteAllText(Data, text.Replace(from, to));
         }
 
+        /// <summary>Stops the server where it is, as a stalled server, or lets it go on; what is sent meanwhile waits.</summary>
+        public void Pause(bool on)
+        {
+            using (var kill = Process.Start("kill", (on ? "-STOP " : "-CONT ") + process.Id)) kill.WaitForExit();
+        }
+
         public void Dispose()
         {
             try { process.Kill(); } catch (Exception) { }

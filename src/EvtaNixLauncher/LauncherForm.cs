@@ -1160,6 +1160,7 @@ namespace EvtaNix.Launcher
             }
             if (login == null) return; // logged out meanwhile
             var sent = await Api.AgreementAnswer(opts.Api, login.Ticket, text.Version, agreed, LauncherVersion);
+            if (login == null) return; // logged out while the answer was on its way
             if (agreed && sent.Ok) { login.Agreed = true; if (ready) progressText.Text = "Thank you. Ready to play."; }
             else if (agreed) progressText.Text = "Your answer didn't reach the server (" + sent.Error + "). Press AGREEMENT to try again.";
             else progressText.Text = "You must accept the agreement to play. Press AGREEMENT to read it again.";
