@@ -28,8 +28,9 @@ namespace EvtaNix.Launcher
             return File.Exists(Path.Combine(dir, StateFile));
         }
 
-        /// <summary>Paths the updater installed in this folder (relative, as listed in the script).</summary>
-        static List<string> InstalledFiles(string dir)
+        /// <summary>Paths the updater installed in this folder (relative, as listed in the script).  A state file that can't be
+        /// read lists none, or throws when <paramref name="mustRead"/> is set: a move or remove would leave the game behind.</summary>
+        static List<string> InstalledFiles(string dir, bool mustRead = false)
         {
             var list = new List<string>();
             try
@@ -41,7 +42,7 @@ namespace EvtaNix.Launcher
                         list.Add(f[3]);
                 }
             }
-            catch (Exception) { }
+            catch (Exception) when (!mustRead) { }
             return list;
         }
 
@@ -177,7 +178,7 @@ namespace EvtaNix.Launcher
         /// the updater wrote), so only those move: the game folder of another launcher sitting next to it stays untouched.</summary>
         static void Move(string from, string to, IProgress<UpdateProgress> progress)
         {
-            var files = new HashSet<string>(InstalledFiles(from), StringComparer.OrdinalIgnoreCase);
+            var files = new HashSet<string>(InstalledFiles(from, true), StringComparer.OrdinalIgnoreCase);
             foreach (var f in PartFiles(from)) files.Add(f);
             var list = files.Where(r => File.Exists(Full(from, r))).ToList();
             list.Add(StateFile);
@@ -270,7 +271,10 @@ namespace EvtaNix.Launcher
         public static int Remove(string dir)
         {
             if (!IsInstalled(dir)) return 0;
-            var files = new HashSet<string>(InstalledFiles(dir), StringComparer.OrdinalIgnoreCase);
+            List<string> listed;
+            try { listed = InstalledFiles(dir, true); }
+            catch (Exception) { return 0; }     // only the state file names the game files: keep them all
+            var files = new HashSet<string>(listed, StringComparer.OrdinalIgnoreCase);
             foreach (var f in PartFiles(dir)) files.Add(f);
             var list = files.ToList();
             list.Add(StateFile);
