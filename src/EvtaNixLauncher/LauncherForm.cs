@@ -1237,7 +1237,7 @@ namespace EvtaNix.Launcher
                 });
 
                 // The launcher updates itself first, on the same manifest.
-                if (!opts.NoSelfUpdate && await up.SelfUpdate(manifest, progress)) { Close(); return; }
+                if (!opts.NoSelfUpdate && await up.SelfUpdate(manifest, progress, ct)) { Close(); return; }
                 var result = await Task.Run(() => up.Update(m, progress, ct));
                 if (ct.IsCancellationRequested || login == null) return;
                 ready = true;

@@ -310,7 +310,7 @@ namespace EvtaNix.Launcher
         }
 
         /// <summary>Replaces the running launcher with the one the server offers and starts it; false when there is none.</summary>
-        public async Task<bool> SelfUpdate(Manifest m, IProgress<UpdateProgress> progress)
+        public async Task<bool> SelfUpdate(Manifest m, IProgress<UpdateProgress> progress, CancellationToken ct = default)
         {
             string exe = Options.ExePath;
             string reason = UpdateReason(m, await Task.Run(() => HashFile(exe, null, CancellationToken.None)).ConfigureAwait(false));
@@ -319,7 +319,7 @@ namespace EvtaNix.Launcher
             string dir = Path.GetDirectoryName(exe);
             string fresh = Path.Combine(dir, "EvtaNixLauncher.exe.new"), old = Path.Combine(dir, "EvtaNixLauncher.old");
             await Download(api + "/api/launcher/download", fresh, m.LauncherHash,
-                n => progress?.Report(new UpdateProgress { Text = "Updating the launcher... " + Mb(n), Fraction = -1 }), CancellationToken.None).ConfigureAwait(false);
+                n => progress?.Report(new UpdateProgress { Text = "Updating the launcher... " + Mb(n), Fraction = -1 }), ct).ConfigureAwait(false);
             if (File.Exists(old)) File.Delete(old);
             File.Move(exe, old);          // a running exe can be renamed, not overwritten
             File.Move(fresh, exe);
