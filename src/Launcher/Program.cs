@@ -342,7 +342,11 @@ namespace EvtaNix.Launcher
                     ? "ok " + lr.AccountId + " ticket=" + lr.Ticket.Length +
                       " chars server=" + lr.GameServer + " character=" + lr.CharacterText
                     : "FAILED " + lr.Error));
-                if (!lr.Ok) return 2;
+                if (!lr.Ok)
+                {
+                    if (!string.IsNullOrEmpty(o.TestLog)) File.WriteAllLines(o.TestLog, log);
+                    return 2;
+                }
 
                 var up = new Updater(o.Api, o.GameDir);
                 var m = await up.GetManifest(30);
