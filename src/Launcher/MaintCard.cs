@@ -158,7 +158,7 @@ namespace EvtaNix.Launcher
             else if (phase == Phase.Out) p = Math.Max(0.0, 1.0 - (now - phaseAt) / (double)OutMs);
             else if (joltAt >= 0)
             {
-                double u = ((frame * 7919) % 1000) / 1000.0;
+                double u = ((frame * 7919L) % 1000) / 1000.0;
                 p = u < 0.18 ? 1.0 : 0.5 + 0.38 * u;
             }
             else p = 1.0;
