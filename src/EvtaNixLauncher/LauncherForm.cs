@@ -93,7 +93,8 @@ namespace EvtaNix.Launcher
         private static Image LoadImage(string name)
         {
             using (var s = Res(name))
-                return s == null ? null : new Bitmap(Image.FromStream(s));
+            using (var img = s == null ? null : Image.FromStream(s))
+                return img == null ? null : new Bitmap(img);
         }
 
         private Bitmap Compose()
@@ -779,6 +780,7 @@ namespace EvtaNix.Launcher
                 string url = opts.Api + S("url");
                 var plain = title.Font;
                 var hover = new Font(plain, FontStyle.Bold | FontStyle.Underline);
+                title.Disposed += (s, e) => hover.Dispose();     // the next refresh makes the row anew
                 // Whole row is one link: hovering highlights the title, clicking
                 // opens the patch notes behind it in the browser.
                 foreach (var c in new[] { head, title, body })
@@ -1327,7 +1329,7 @@ namespace EvtaNix.Launcher
                 Hide();
             }
             else WindowState = FormWindowState.Minimized;
-            await Task.Run(() => p.WaitForExit());
+            using (p) await Task.Run(() => p.WaitForExit());
             gameRunning = false;
             if (tray != null) tray.Visible = false;
             if (!Visible) Show();
