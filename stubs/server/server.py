@@ -2,7 +2,7 @@
 """Stand-in for the EvtaNix game server: the HTTP API the launcher talks to.
 
 Not the real server: a small one that answers every endpoint the launcher
-calls (src/tools/launcher/src/Api.cs, Updater, Crashes) from a data file, so
+calls (src/Api.cs, Updater, Crashes) from a data file, so
 the launcher's own code can run here. It reads the data file again on every
 request, so maintenance, the queue or gameOnline can be switched while the
 launcher runs. Login tickets and tickets sent live in memory. Each
