@@ -47,8 +47,8 @@ namespace EvtaNix.Launcher
             if (IsInstalledCopy) return null;
             var dir = o.Folder;
             if (!GameFolder.CanWrite(dir)) return "the launcher can't write to its folder";
-            var nopath = new Guid("374DE290-123F-4565-9164-39C4925E467B");      // FOLDERID_Downloads
-            var downloads = KnownFolder(nopath);
+            var downloadsId = new Guid("374DE290-123F-4565-9164-39C4925E467B");      // FOLDERID_Downloads
+            var downloads = KnownFolder(downloadsId);
             if (downloads != null && (GameFolder.Same(dir, downloads) || GameFolder.Inside(dir, downloads))) return "it was started from Downloads";
             var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             if (desktop.Length > 0 && GameFolder.Same(dir, desktop)) return "it was started from the desktop";

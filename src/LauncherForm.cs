@@ -658,13 +658,13 @@ namespace EvtaNix.Launcher
             if (login != null && d.TryGetValue("signedIn", out var so) && so is bool sb && sb)
             {
                 login.ReadMaintenance(d);
-                bool onMaint2 = login.Blocked;
+                bool blocked = login.Blocked;
                 SetPlay();
-                if (onMaint2 && !login.IsBanned && !updating)
+                if (blocked && !login.IsBanned && !updating)
                     progressText.Text = login.MaintenanceText;
-                else if (!onMaint2 && maintBlocked && ready)
+                else if (!blocked && maintBlocked && ready)
                     progressText.Text = "Maintenance is over. Ready to play.";
-                maintBlocked = onMaint2;
+                maintBlocked = blocked;
             }
             events = d.TryGetValue("events", out var ev) && ev is object[] arr
                 ? arr.OfType<Dictionary<string, object>>()
@@ -770,14 +770,14 @@ namespace EvtaNix.Launcher
             for (int i = 0; i < list.Count && i < 3; i++)
             {
                 var u = list[i];
-                string S(string k) => u.TryGetValue(k, out var v) && v != null ? v.ToString() : "";
+                string Str(string k) => u.TryGetValue(k, out var v) && v != null ? v.ToString() : "";
                 string bullet = "";
                 if (u.TryGetValue("lines", out var lines) && lines is object[] arr && arr.Length != 0)
                     bullet = arr[0].ToString();
-                var head = MakeLabel("UPDATE " + S("n") + "  ·  " + S("dates"), 680, at, 290, 15, 8, Theme.Cyan, FontStyle.Bold);
-                var title = MakeLabel(S("title"), 680, at + 15, 290, 18, 9.5f, Color.White, FontStyle.Bold);
+                var head = MakeLabel("UPDATE " + Str("n") + "  ·  " + Str("dates"), 680, at, 290, 15, 8, Theme.Cyan, FontStyle.Bold);
+                var title = MakeLabel(Str("title"), 680, at + 15, 290, 18, 9.5f, Color.White, FontStyle.Bold);
                 var body = MakeLabel(bullet, 680, at + 33, 290, 16, 8.5f, Theme.Muted);
-                string url = opts.Api + S("url");
+                string url = opts.Api + Str("url");
                 var plain = title.Font;
                 var hover = new Font(plain, FontStyle.Bold | FontStyle.Underline);
                 title.Disposed += (s, e) => hover.Dispose();     // the next refresh makes the row anew
@@ -788,7 +788,7 @@ namespace EvtaNix.Launcher
                     c.AutoEllipsis = true;
                     c.UseMnemonic = false;
                     c.Cursor = Cursors.Hand;
-                    newsTips.SetToolTip(c, "Open the full notes of update " + S("n") + " in your browser");
+                    newsTips.SetToolTip(c, "Open the full notes of update " + Str("n") + " in your browser");
                     c.MouseEnter += (s, e) => { title.ForeColor = Theme.Cyan; title.Font = hover; };
                     c.MouseLeave += (s, e) => { title.ForeColor = Color.White; title.Font = plain; };
                     c.Click += (s, e) => OpenNews(url);
@@ -855,8 +855,8 @@ namespace EvtaNix.Launcher
             if (st != null && st.TryGetValue("maintenance", out var m) && m is bool mb && mb)
             {
                 string text = st.TryGetValue("maintenanceText", out var mt) && mt != null ? Convert.ToString(mt) : "";
-                bool waiting2 = st.TryGetValue("maintenanceWaiting", out var waitTest) && waitTest is bool waitTrue && waitTrue;
-                ShowMaintenance(true, text, waiting2);
+                bool waiting = st.TryGetValue("maintenanceWaiting", out var mw) && mw is bool wb && wb;
+                ShowMaintenance(true, text, waiting);
                 return;
             }
             if (maintOn && st != null) ShowMaintenance(false, "");

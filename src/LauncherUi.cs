@@ -36,16 +36,16 @@ namespace EvtaNix.Launcher
    KeyDown += delegate (object s, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) { Agreed = false; Close(); } };
    var bx = new RichTextBox { ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Theme.Field, ForeColor = Theme.Text,
     Font = Theme.Font(10.5f, FontStyle.Regular), ScrollBars = RichTextBoxScrollBars.Vertical,
-    WordWrap = true, DetectUrls = false, Location = new Point(ev(30), ev(76)),
-    Size = new Size(ClientSize.Width - ev(60), ClientSize.Height - ev(76) - ev(112)) };
+    WordWrap = true, DetectUrls = false, Location = new Point(Theme.P(30), Theme.P(76)),
+    Size = new Size(ClientSize.Width - Theme.P(60), ClientSize.Height - Theme.P(76) - Theme.P(112)) };
    bx.Text = Fill(text, name, DateTime.Now);
    bx.TabStop = false;
    Body = bx; Controls.Add(Body);
-   AgreeButton = new GlowButton { Text = "AGREE", Look = GlowButton.Style.Green, Size = new Size(ev(170), ev(44)), Font = Theme.Font(13f, FontStyle.Bold) };
-   int rowY; DisagreeButton = new GlowButton { Text = "DISAGREE", Look = GlowButton.Style.Cyan, Size = new Size(ev(170), ev(44)), Font = Theme.Font(13f, FontStyle.Bold) };
-   rowY = ClientSize.Height - ev(44) - ev(26);
-   AgreeButton.Location = new Point(ClientSize.Width / 2 - ev(170) - ev(12), rowY);
-   DisagreeButton.Location = new Point(ClientSize.Width / 2 + ev(12), rowY);
+   AgreeButton = new GlowButton { Text = "AGREE", Look = GlowButton.Style.Green, Size = new Size(Theme.P(170), Theme.P(44)), Font = Theme.Font(13f, FontStyle.Bold) };
+   int rowY; DisagreeButton = new GlowButton { Text = "DISAGREE", Look = GlowButton.Style.Cyan, Size = new Size(Theme.P(170), Theme.P(44)), Font = Theme.Font(13f, FontStyle.Bold) };
+   rowY = ClientSize.Height - Theme.P(44) - Theme.P(26);
+   AgreeButton.Location = new Point(ClientSize.Width / 2 - Theme.P(170) - Theme.P(12), rowY);
+   DisagreeButton.Location = new Point(ClientSize.Width / 2 + Theme.P(12), rowY);
    AgreeButton.Click += delegate { Agreed = true; Close(); };
    DisagreeButton.Click += delegate { Agreed = false; Close(); };
    Controls.Add(AgreeButton); Controls.Add(DisagreeButton);
@@ -54,14 +54,13 @@ namespace EvtaNix.Launcher
   protected override void OnPaint(PaintEventArgs e)
   {
    Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-   using (GraphicsPath p = Theme.Chamfer(new RectangleF(1, 1, ClientSize.Width - 3, ClientSize.Height - 3), ez(18)))
+   using (GraphicsPath p = Theme.Chamfer(new RectangleF(1, 1, ClientSize.Width - 3, ClientSize.Height - 3), Theme.P(18)))
    using (var fill = new SolidBrush(Theme.Panel)) using (var pen = new Pen(Theme.Cyan, 1.5f)) { g.FillPath(fill, p); g.DrawPath(pen, p); }
-   using (Font tf = Theme.Font(15, FontStyle.Bold)) using (var b = new SolidBrush(Theme.Cyan)) g.DrawString(Title.ToUpperInvariant(), tf, b, new RectangleF(ez(28), ez(22), ClientSize.Width - ez(56), ez(34)));
-   using (var bar = new SolidBrush(Theme.Cyan)) g.FillRectangle(bar, ez(30), ez(58), ez(60), Math.Max(2, ez(2)));
+   using (Font tf = Theme.Font(15, FontStyle.Bold)) using (var b = new SolidBrush(Theme.Cyan)) g.DrawString(Title.ToUpperInvariant(), tf, b, new RectangleF(Theme.P(28), Theme.P(22), ClientSize.Width - Theme.P(56), Theme.P(34)));
+   using (var bar = new SolidBrush(Theme.Cyan)) g.FillRectangle(bar, Theme.P(30), Theme.P(58), Theme.P(60), Math.Max(2, Theme.P(2)));
    using (Font sf = Theme.Font(9.5f, FontStyle.Regular)) using (var b = new SolidBrush(Theme.Muted))
-    g.DrawString("Read the agreement. AGREE enables PLAY for this login; DISAGREE keeps PLAY off.", sf, b, new RectangleF(ez(30), ClientSize.Height - ez(100), ClientSize.Width - ez(60), ez(22)));
+    g.DrawString("Read the agreement. AGREE enables PLAY for this login; DISAGREE keeps PLAY off.", sf, b, new RectangleF(Theme.P(30), ClientSize.Height - Theme.P(100), ClientSize.Width - Theme.P(60), Theme.P(22)));
   }
-  internal static int ev(float v) { return Theme.P(v); } internal static int ez(float v) { return Theme.P(v); }
  }
 
  // The result of a login. HasCharacter false means the first-time name entry must be filled in instead.

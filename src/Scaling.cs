@@ -207,20 +207,20 @@ namespace EvtaNix.Launcher
 
             // Draw the dialog into a bitmap, then paint every dropdown on
             // top, and the open resolution list last.
-            using (var png0 = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
+            using (var image = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
             {
                 Size sz = f.Size;   // the whole window; the client area is cut out of it
                 using (var src = new Bitmap(sz.Width, sz.Height))
                 {
                     Theme.DrawToBitmap(f, src, new Rectangle(Point.Empty, sz));
-                    RECT win2; GetWindowRect(f.Handle, out win2);
+                    GetWindowRect(f.Handle, out RECT win);
                     var at = f.PointToScreen(Point.Empty);
-                    int ox = at.X - win2.L, oy = at.Y - win2.T;
-                    using (Graphics g0 = Graphics.FromImage(png0))
-                        g0.DrawImage(src, new Rectangle(0, 0, png0.Width, png0.Height),
-                            new Rectangle(ox, oy, png0.Width, png0.Height), GraphicsUnit.Pixel);
+                    int ox = at.X - win.L, oy = at.Y - win.T;
+                    using (Graphics g = Graphics.FromImage(image))
+                        g.DrawImage(src, new Rectangle(0, 0, image.Width, image.Height),
+                            new Rectangle(ox, oy, image.Width, image.Height), GraphicsUnit.Pixel);
                 }
-                using (var g = Graphics.FromImage(png0))
+                using (var g = Graphics.FromImage(image))
                     foreach (var c in All(f).OfType<ComboBox>()
                                             .OrderBy(c => openResolution
                                                           && c.Items.Cast<object>().Any(i => i.ToString().Contains("x1")) ? 1 : 0))
@@ -258,7 +258,7 @@ namespace EvtaNix.Launcher
                         }
                     }
                 }
-                png0.Save(png);
+                image.Save(png);
             }
             // Does every text fit where it is drawn?
             int bad = 0;
