@@ -146,8 +146,7 @@ namespace EvtaNix.Launcher
 
         public static async Task<LoginResult> Login(string api, string email, string password, string gameDir = null)
         {
-            var info = await Task.Run(() => (Device.Hwid, Device.Macs, SafeSys(gameDir)));
-            string hwid = info.Item1, macs = info.Item2, sys = info.Item3;
+            var (hwid, macs, sys) = await Task.Run(() => (Device.Hwid, Device.Macs, SafeSys(gameDir)));
             string body = Json.Serialize(new Dictionary<string, string> {
                 { "email", email }, { "password", password }, { "hwid", hwid }, { "mac", macs }, { "sys", sys }
             });

@@ -91,10 +91,10 @@ namespace EvtaNix.Launcher
                 // Bug reports carry a description of the display scaling.
                 string msg = text.Text.Trim() + (CategoryId() == 3 ? "\n\n[" + Scaling.Describe() + "]" : "");
                 var r = await Api.Ticket(o.Api, login.Ticket, CategoryId(), msg, attach.Checked ? crash : "");
-                if (r.Item3 >= 0) { login.TicketWait = r.Item3; login.WaitRead = DateTime.UtcNow; }
-                status.ForeColor = r.Item1 ? Theme.Green : Theme.Error;
-                status.Text = r.Item1 ? "Sent. Thank you!" + (login.IsBanned ? " You can send the next ticket in 24 hours." : "") : r.Item2;
-                if (!r.Item1) { if (!(login.IsBanned && login.WaitNow > 0)) send.Enabled = true; }
+                if (r.wait >= 0) { login.TicketWait = r.wait; login.WaitRead = DateTime.UtcNow; }
+                status.ForeColor = r.ok ? Theme.Green : Theme.Error;
+                status.Text = r.ok ? "Sent. Thank you!" + (login.IsBanned ? " You can send the next ticket in 24 hours." : "") : r.err;
+                if (!r.ok) { if (!(login.IsBanned && login.WaitNow > 0)) send.Enabled = true; }
             };
             Theme.ScaleDialog(f); return f;
         }
@@ -142,7 +142,7 @@ namespace EvtaNix.Launcher
             save.Click += (s, e) => {
                 o.SaveSetting("download_kbps", limit.Value > 0 ? ((long)limit.Value).ToString() : "");
                 o.SaveSetting("launch_mode", mode.SelectedIndex == 1 ? "windowed" : mode.SelectedIndex == 2 ? "fullscreen" : "");
-                o.SaveSetting("launch_res", (res.SelectedItem as ResItem) != null ? ((ResItem)res.SelectedItem).Value : "");
+                o.SaveSetting("launch_res", (res.SelectedItem as ResItem)?.Value ?? "");
                 o.SaveSetting("game_window", gw.SelectedIndex == 1 ? "tray" : gw.SelectedIndex == 2 ? "close" : "");
                 o.SaveSetting("auto_play", autoPlay.Checked ? "1" : "");
                 Updater.LimitKBps = (long)limit.Value;
@@ -174,10 +174,10 @@ namespace EvtaNix.Launcher
                 ins("Loading...", Theme.Muted, FontStyle.Regular, 9.5f);
                 var r = await Api.Tickets(o.Api, login.Ticket);
                 box.Clear();
-                if (!r.Item1) { ins(r.Item2, Theme.Error, FontStyle.Regular, 9.5f); return; }
-                if (r.Item3.Count == 0) { ins("You haven't sent any tickets yet. SUBMIT A TICKET sends one to the EvtaNix team.", Theme.Muted, FontStyle.Regular, 9.5f); return; }
+                if (!r.Ok) { ins(r.Error, Theme.Error, FontStyle.Regular, 9.5f); return; }
+                if (r.Tickets.Count == 0) { ins("You haven't sent any tickets yet. SUBMIT A TICKET sends one to the EvtaNix team.", Theme.Muted, FontStyle.Regular, 9.5f); return; }
                 long seen = o.GetLong("tickets_seen"), latest = seen;
-                foreach (var t in r.Item3)
+                foreach (var t in r.Tickets)
                 {
                     Func<string, string> fs = k => { object v; return t.TryGetValue(k, out v) && v != null ? Convert.ToString(v) : ""; };
                     Func<string, long> fl = k => { long x; return long.TryParse(fs(k), out x) ? x : 0; };

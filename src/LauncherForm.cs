@@ -310,7 +310,7 @@ namespace EvtaNix.Launcher
                 l.Click += (s, e) => act();
                 if (t.StartsWith("PAUSE")) { pauseLink = l; l.Visible = false; }
                 if (t == "MY TICKETS") ticketsLink = l;
-                linkX += System.Windows.Forms.TextRenderer.MeasureText(t == "MY TICKETS" ? "MY TICKETS (9 NEW)" : t, l.Font).Width / S + 22;
+                linkX += TextRenderer.MeasureText(t == "MY TICKETS" ? "MY TICKETS (9 NEW)" : t, l.Font).Width / S + 22;
             }
             Updater.LimitKBps = opts.GetLong("download_kbps");
             refresh.Start();
@@ -898,8 +898,7 @@ namespace EvtaNix.Launcher
                 loginBtn.Enabled = false;
                 return;
             }
-            var st0 = await Api.Status(opts.Api);
-            var st = st0;
+            var st = await Api.Status(opts.Api);
             ShowStatus(st);
             ShowNews(await Api.News(opts.Api));
             var info = await Api.Info(opts.Api, login?.Ticket);
@@ -908,7 +907,7 @@ namespace EvtaNix.Launcher
                 // Test hook: open every news row once, to check the links.
                 foreach (var c in newsControls)
                     if (c is Label lab && lab.Font.Size >= 9)
-                        typeof(Label).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        typeof(Label).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
                             .Invoke(lab, new object[] { EventArgs.Empty });
             if (opts.UpdatedFrom != null)
                 progressText.Text = "The launcher was updated from " + opts.UpdatedFrom + " to " + LauncherVersion + ". Log in to check for game updates.";
@@ -969,7 +968,7 @@ namespace EvtaNix.Launcher
                 Form dlg = opts.Dialog == "report" ? Extras.ReportForm(opts, login)
                     : opts.Dialog == "tickets" ? Extras.TicketsForm(opts, login)
                     : opts.Dialog == "whatsnew" ? WhatsNew(true)
-                    : (Form)Extras.OptionsForm(opts);
+                    : Extras.OptionsForm(opts);
                 if (dlg != null)
                 {
                     dlg.StartPosition = FormStartPosition.Manual;

@@ -34,16 +34,16 @@ namespace EvtaNix.Launcher
    ClientSize = new Size(Theme.P(780), Theme.P(640));
    KeyPreview = true;
    KeyDown += delegate (object s, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) { Agreed = false; Close(); } };
-   var bx = new RichTextBox { ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Theme.Field, ForeColor = Theme.Text,
+   Body = new RichTextBox { ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Theme.Field, ForeColor = Theme.Text,
     Font = Theme.Font(10.5f, FontStyle.Regular), ScrollBars = RichTextBoxScrollBars.Vertical,
     WordWrap = true, DetectUrls = false, Location = new Point(Theme.P(30), Theme.P(76)),
     Size = new Size(ClientSize.Width - Theme.P(60), ClientSize.Height - Theme.P(76) - Theme.P(112)) };
-   bx.Text = Fill(text, name, DateTime.Now);
-   bx.TabStop = false;
-   Body = bx; Controls.Add(Body);
+   Body.Text = Fill(text, name, DateTime.Now);
+   Body.TabStop = false;
+   Controls.Add(Body);
    AgreeButton = new GlowButton { Text = "AGREE", Look = GlowButton.Style.Green, Size = new Size(Theme.P(170), Theme.P(44)), Font = Theme.Font(13f, FontStyle.Bold) };
-   int rowY; DisagreeButton = new GlowButton { Text = "DISAGREE", Look = GlowButton.Style.Cyan, Size = new Size(Theme.P(170), Theme.P(44)), Font = Theme.Font(13f, FontStyle.Bold) };
-   rowY = ClientSize.Height - Theme.P(44) - Theme.P(26);
+   DisagreeButton = new GlowButton { Text = "DISAGREE", Look = GlowButton.Style.Cyan, Size = new Size(Theme.P(170), Theme.P(44)), Font = Theme.Font(13f, FontStyle.Bold) };
+   int rowY = ClientSize.Height - Theme.P(44) - Theme.P(26);
    AgreeButton.Location = new Point(ClientSize.Width / 2 - Theme.P(170) - Theme.P(12), rowY);
    DisagreeButton.Location = new Point(ClientSize.Width / 2 + Theme.P(12), rowY);
    AgreeButton.Click += delegate { Agreed = true; Close(); };
@@ -92,7 +92,7 @@ namespace EvtaNix.Launcher
    IsBanned = ban != null;
    object r; BanReason = ban != null && ban.TryGetValue("reason", out r) && r != null ? Convert.ToString(r) : "";
    object u; BanUntil = ban != null && ban.TryGetValue("until", out u) && u != null ? Convert.ToInt64(u) : 0;
-   object de; BanDevice = ban != null && ban.TryGetValue("device", out de) && de is bool ? (bool)de : false;
+   object de; BanDevice = ban != null && ban.TryGetValue("device", out de) && de is bool && (bool)de;
    object tw; TicketWait = d.TryGetValue("ticketWait", out tw) && tw != null ? Convert.ToInt64(tw) : 0; WaitRead = DateTime.UtcNow;
    return wasBanned != IsBanned || oldReason != BanReason;
   }
@@ -100,7 +100,7 @@ namespace EvtaNix.Launcher
   public bool ReadMaintenance(Dictionary<string, object> d)
   {
    bool was = Blocked;
-   object mt; Maintenance = d.TryGetValue("maintenance", out mt) && mt is bool ? (bool)mt : false;
+   object mt; Maintenance = d.TryGetValue("maintenance", out mt) && mt is bool && (bool)mt;
    object pl; CanPlay = !(d.TryGetValue("canPlay", out pl) && pl is bool) || (bool)pl;
    object t, p; MaintenanceText = d.TryGetValue("maintenanceText", out t) && t != null && Convert.ToString(t).Length > 0 ? Convert.ToString(t) : (d.TryGetValue("maintenanceMessage", out p) && p != null && Convert.ToString(p).Length > 0 ? Convert.ToString(p) : "EvtaNix is in maintenance.");
    return was != Blocked;

@@ -96,7 +96,7 @@ namespace EvtaNix.Launcher
             }
         }
 
-        public static async Task<(bool, string)> Install(Options o)
+        public static async Task<(bool ok, string text)> Install(Options o)
         {
             Version want = Bundled();
             string dir = null;

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Windows.Forms;
 
@@ -75,7 +76,7 @@ namespace EvtaNix.Launcher
 
         public string Folder;              // where the launcher lives
         public string GameDir;             // the EvtaNix game folder
-        public string Api = "https://www.gameserver.example";
+        public string Api = DefaultApi;
         public string Email = "";
         public string RuntimeDone = "";    // runtime version already installed
         public bool SelfTest;
@@ -148,8 +149,8 @@ namespace EvtaNix.Launcher
             // default folder is not installed, use that.
             o.GameDir = DefaultGameDir;
             string subFolder = Path.Combine(o.Folder, "Game");
-            if (File.Exists(Path.Combine(subFolder, "evtanix_install.txt")) &&
-                !File.Exists(Path.Combine(DefaultGameDir, "evtanix_install.txt")))
+            if (File.Exists(Path.Combine(subFolder, GameFolder.StateFile)) &&
+                !File.Exists(Path.Combine(DefaultGameDir, GameFolder.StateFile)))
                 o.GameDir = subFolder;
 
             // launcher.cfg sits next to the launcher
@@ -248,8 +249,8 @@ namespace EvtaNix.Launcher
         {
             try {
                 if (!File.Exists(CfgPath)) return "";
-                string line = System.Linq.Enumerable.FirstOrDefault(
-                    File.ReadAllLines(CfgPath), x => x.TrimStart().StartsWith(key + "=",
+                string line = File.ReadAllLines(CfgPath).FirstOrDefault(
+                    x => x.TrimStart().StartsWith(key + "=",
                         StringComparison.OrdinalIgnoreCase));
                 return line == null ? "" : line.Substring(line.IndexOf('=') + 1).Trim();
             } catch (Exception) { return ""; }
@@ -269,9 +270,9 @@ namespace EvtaNix.Launcher
         {
             try {
                 var kept = File.Exists(CfgPath)
-                    ? System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
-                        File.ReadAllLines(CfgPath), l => !l.TrimStart().StartsWith(key + "=",
-                            StringComparison.OrdinalIgnoreCase)))
+                    ? File.ReadAllLines(CfgPath).Where(
+                        l => !l.TrimStart().StartsWith(key + "=",
+                            StringComparison.OrdinalIgnoreCase)).ToList()
                     : new System.Collections.Generic.List<string>();
                 if (!string.IsNullOrEmpty(value)) kept.Add(key + "=" + value);
                 File.WriteAllLines(CfgPath, kept);
@@ -305,11 +306,7 @@ namespace EvtaNix.Launcher
             void Line(string s) { log.Add(s); Console.WriteLine(s); }
             try {
                 var up = new Updater(o.Api, o.GameDir);
-                var checkStart = await up.CheckBeforeStart(null, null, System.Threading.CancellationToken.None);
-                var m = checkStart.Item1;
-                var r = checkStart.Item2;
-                bool offline = checkStart.Item3;
-                double secs = checkStart.Item4;
+                var (m, r, offline, secs) = await up.CheckBeforeStart(null, null, System.Threading.CancellationToken.None);
                 Line("prestart: version " + m.Version + ", " + r.Checked +
                     " files, " + r.HashedBytes + " bytes hashed, " +
                     r.Restored.Count + " restored [" + string.Join(", ", r.Restored) + "], " +
@@ -388,14 +385,14 @@ namespace EvtaNix.Launcher
             Line("from: " + from + " (installed: " + GameFolder.IsInstalled(from) +
                  ", " + GameFolder.InstalledBytes(from) + " bytes)");
             Line("picked: " + o.MoveGame + " -> " + to);
-            var ok = GameFolder.Change(o, to, new SyncProgress(p => last = p.Text));
-            Line((ok.Item1 ? "ok: " : "refused: ") + ok.Item2);
+            var (ok, message) = GameFolder.Change(o, to, new SyncProgress(p => last = p.Text));
+            Line((ok ? "ok: " : "refused: ") + message);
             Line("last progress: " + last);
             Line("game folder now: " + o.GameDir + " (installed: " +
                  GameFolder.IsInstalled(o.GameDir) + ", " +
                  GameFolder.InstalledBytes(o.GameDir) + " bytes)");
             if (!string.IsNullOrEmpty(o.TestLog)) File.WriteAllLines(o.TestLog, log);
-            return ok.Item1 ? 0 : 3;
+            return ok ? 0 : 3;
         }
 
         public static int Sig(Options o)
@@ -429,10 +426,10 @@ namespace EvtaNix.Launcher
             }
             if (o.RuntimeInstall && Prereqs.Needed(o)) {
                 var r = await Prereqs.Install(o);
-                Line((r.Item1 ? "installed: " : "failed: ") + r.Item2);
+                Line((r.ok ? "installed: " : "failed: ") + r.text);
                 Line("launcher.cfg runtime now: " + (o.RuntimeDone.Length > 0 ? o.RuntimeDone : "(none)"));
                 Line("needed now: " + Prereqs.Needed(o));
-                code = r.Item1 ? 0 : 3;
+                code = r.ok ? 0 : 3;
             }
             if (!string.IsNullOrEmpty(o.TestLog))
                 File.WriteAllLines(o.TestLog, log);

@@ -78,8 +78,7 @@ namespace EvtaNix.Launcher
             TextFactor = ReadTextFactor();
             testDisplay = o.TestScale;
             if (o.TestTextScale > 0f) TextFactor = o.TestTextScale;
-            float test = o.TestScale > 0f ? o.TestScale * TextFactor : DisplayDpi / 96f * TextFactor;
-            Theme.Scale = test;
+            Theme.Scale = o.TestScale > 0f ? o.TestScale * TextFactor : DisplayDpi / 96f * TextFactor;
             Theme.Wanted = Theme.Scale;
             if (o.TestFontK > 0f)   // the old fixed font scale
             {

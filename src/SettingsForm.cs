@@ -127,7 +127,7 @@ namespace EvtaNix.Launcher
             defaultBtn = MakeButton("USE DEFAULT", 226f, 186f, 156f);
             openBtn = MakeButton("OPEN FOLDER", 394f, 186f, 156f);
 
-            MakeLabel("The default folder is " + @"C:\AOE\EvtaNix"
+            MakeLabel("The default folder is " + Options.DefaultGameDir
                       + ". An installed game moves to the new folder with it, so nothing has to be downloaded again.",
                       30f, 236f, 520f, 36f, 9f, Theme.Muted);
 
@@ -138,7 +138,7 @@ namespace EvtaNix.Launcher
             closeBtn = MakeButton("CLOSE", 440f, 292f, 110f);
 
             changeBtn.Click += async (s, e) => await PickFolder();
-            defaultBtn.Click += async (s, e) => await MoveTo(@"C:\AOE\EvtaNix");
+            defaultBtn.Click += async (s, e) => await MoveTo(Options.DefaultGameDir);
             openBtn.Click += (s, e) => OpenFolder();
             closeBtn.Click += (s, e) => Close();
         }
@@ -176,7 +176,7 @@ namespace EvtaNix.Launcher
 
             if (pathBox.IsHandleCreated) ShowPathEnd();
             changeBtn.Enabled = !busy;
-            defaultBtn.Enabled = !busy && !GameFolder.Same(dir, @"C:\AOE\EvtaNix");
+            defaultBtn.Enabled = !busy && !GameFolder.Same(dir, Options.DefaultGameDir);
             openBtn.Enabled = !busy && Directory.Exists(dir);
             closeBtn.Enabled = !busy;
         }
