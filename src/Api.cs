@@ -59,7 +59,7 @@ namespace EvtaNix.Launcher
             catch { return (false, "Can't reach the EvtaNix servers right now.", -1); }
         }
 
-        // The reply popup. Returns the live conversations the server still thinks
+        // MY TICKETS. Returns the live conversations the server still thinks
         // are this player's business.
         public static async Task<(bool Ok, string Error, List<Dictionary<string, object>> Tickets)> Tickets(string api, string ticket)
         {
@@ -94,7 +94,7 @@ namespace EvtaNix.Launcher
             catch { return null; }
         }
 
-        // The new account agreement on the register page comes from the server.
+        // The Non-Disclosure Agreement asked for after login comes from the server.
         public static async Task<(bool Ok, string Error, string Text, string Version, string Name)> Agreement(string api, string ticket)
         {
             try

@@ -28,7 +28,7 @@ namespace EvtaNix.Launcher
             return File.Exists(Path.Combine(dir, StateFile));
         }
 
-        /// <summary>Paths the updater installed in this folder (relative, as listed in the script).  A state file that can't be
+        /// <summary>Paths the updater installed in this folder (relative, as listed in the state file).  A state file that can't be
         /// read lists none, or throws when <paramref name="mustRead"/> is set: a move or remove would leave the game behind.</summary>
         static List<string> InstalledFiles(string dir, bool mustRead = false)
         {

@@ -84,7 +84,7 @@ namespace EvtaNix.Launcher
         public string NewsClickLog;
         public string Screenshot;         // render the window to this file
         public bool ShowSettings;          // open the settings screen instead
-        public string SettingsMove;        // test JSON for save/cancel
+        public string SettingsMove;        // move the game here on the settings screen, tests only
         public bool NoSelfUpdate;          // skip the launcher's self-update, tests only
         public string UpdatedFrom;         // path of the launcher copy that updated us
         public string InstalledFrom;       // path of the setup that installed us
@@ -95,7 +95,7 @@ namespace EvtaNix.Launcher
         public bool Yes;                   // remove EvtaNix without confirming
         public bool RemoveGame;            // also remove the game folder
         public bool SendCrashes;           // send game crash reports and exit
-        public string Dialog;              // settings dialog to open
+        public string Dialog;              // dialog to draw too: report, tickets, whatsnew or options
         public bool Verify;                // rehash everything instead of trusting size and time
         public string SigCheck;            // print the Authenticode signature of a file
         public string MoveGame;            // move the game to this folder and exit, tests only

@@ -11,7 +11,7 @@ using Microsoft.Win32;
 namespace EvtaNix.Launcher
 {
     // Display scale: Windows scaling, the "make text bigger" setting and
-    // -testscale, -testtextscale and -testworkarea.
+    // --uiscale, --textscale and --workarea.
     internal static class Scaling
     {
         // Displayed DPI of the main screen (96, 120, 144, ...).
@@ -20,7 +20,7 @@ namespace EvtaNix.Launcher
         // "Text size" under Settings > Ease of access > Make text bigger.
         public static float TextFactor = 1f;
 
-        // Overrides for -testworkarea <w>x<h>, -testscale and -testtextscale.
+        // Overrides for --workarea=WxH and --uiscale.
         public static Rectangle? TestWorkArea;
         private static float testDisplay;
 
@@ -70,7 +70,7 @@ namespace EvtaNix.Launcher
             return 1f;
         }
 
-        // Launcher scale: -testscale times the text size, otherwise the
+        // Launcher scale: --uiscale times the text size, otherwise the
         // displayed DPI times the text size.
         public static void Init(Options o)
         {
@@ -110,7 +110,7 @@ namespace EvtaNix.Launcher
             return Math.Max(0.5f, (float)Math.Floor(k * 100) / 100);
         }
 
-        // The display scale: "-testscale" when given, otherwise Windows
+        // The display scale: "--uiscale" when given, otherwise Windows
         // scaling.
         public static float DisplayScale => testDisplay > 0 ? testDisplay : DisplayDpi / 96f;
 
