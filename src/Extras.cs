@@ -5,11 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Threading;
-using System.Security.Principal;
 using System.Text.RegularExpressions;
-using System.Management;
 
 namespace EvtaNix.Launcher
 {

@@ -1348,7 +1348,6 @@ namespace EvtaNix.Launcher
             bar.Value = 0;
             progressText.Text = "Checking game files...";
             var up = new Updater(opts.Api, opts.GameDir);
-            var cancel = new CancellationTokenSource();
             var progress = new Progress<UpdateProgress>(p =>
             {
                 if (!checkingFiles) return;
@@ -1357,7 +1356,7 @@ namespace EvtaNix.Launcher
             });
             try
             {
-                var (checkedManifest, result, offline, local) = await up.CheckBeforeStart(manifest, progress, cancel.Token);
+                var (checkedManifest, result, offline, local) = await up.CheckBeforeStart(manifest, progress, CancellationToken.None);
                 manifest = checkedManifest;
                 bar.Value = 1;
                 bar.Done = true;

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.Net.Http;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace EvtaNix.Launcher
