@@ -1356,13 +1356,13 @@ namespace EvtaNix.Launcher
             });
             try
             {
-                var (checkedManifest, result, offline, local) = await up.CheckBeforeStart(manifest, progress, CancellationToken.None);
+                var (checkedManifest, result, offline, seconds) = await up.CheckBeforeStart(manifest, progress, CancellationToken.None);
                 manifest = checkedManifest;
                 bar.Value = 1;
                 bar.Done = true;
                 progressText.Text = result.Restored.Count > 0
                     ? $"Restored {result.Restored.Count} missing or changed game file{(result.Restored.Count == 1 ? "" : "s")} ({string.Join(", ", result.Restored.Take(3).Select(Path.GetFileName))}{(result.Restored.Count > 3 ? ", ..." : "")}). Starting EvtaNix..."
-                    : $"Game files checked ({local:0.0} s{(offline ? ", offline" : "")}). Starting EvtaNix...";
+                    : $"Game files checked ({seconds:0.0} s{(offline ? ", offline" : "")}). Starting EvtaNix...";
                 return true; // the files are whole now: start
             }
             catch (DamagedFilesException dmg)
