@@ -50,8 +50,6 @@ namespace EvtaNix.Launcher
                 Sized(g, detail, 10.5f, FontStyle.Regular, Theme.Muted, new RectangleF(Theme.P(24), Theme.P(108), ClientSize.Width - Theme.P(48), Theme.P(70)));
         }
 
-        internal static int Px(float v) { return Theme.P(v); }
-
         private static void Sized(Graphics g, string s, float size, FontStyle st, Color c, RectangleF box)
         {
             float factor = 1f;
