@@ -95,7 +95,7 @@ namespace EvtaNix.Launcher
         }
 
         // The Non-Disclosure Agreement asked for after login comes from the server.
-        public static async Task<(bool Ok, string Error, string Text, string Version, string Name)> Agreement(string api, string ticket)
+        public static async Task<(bool Ok, string Error, string Text, string Hash, string Name)> Agreement(string api, string ticket)
         {
             try
             {

@@ -1122,18 +1122,18 @@ namespace EvtaNix.Launcher
         private async Task AskAgreement()
         {
             if (login == null || login.Agreed || agreementOpen != null) return;
-            var text = await Api.Agreement(opts.Api, login.Ticket);
+            var agreement = await Api.Agreement(opts.Api, login.Ticket);
             if (login == null) return;
-            if (!text.Ok)
+            if (!agreement.Ok)
             {
                 // Stay logged in; the AGREEMENT button tries again.
-                progressText.Text = "Can't load the Non-Disclosure and Confidentiality Agreement: " + text.Error
+                progressText.Text = "Can't load the Non-Disclosure and Confidentiality Agreement: " + agreement.Error
                     + " Press AGREEMENT to try again.";
                 SetPlay();
                 return;
             }
             bool agreed;
-            using (var form = new AgreementForm(text.Text, text.Name))
+            using (var form = new AgreementForm(agreement.Text, agreement.Name))
             {
                 agreementOpen = form;
                 if (opts.Screenshot != null)
@@ -1147,7 +1147,7 @@ namespace EvtaNix.Launcher
                     await Task.Delay(900);
                     SaveShot(form, Path.ChangeExtension(opts.Screenshot, null)
                         + (testNdaStep == 0 ? "-nda.png" : $"-nda{testNdaStep + 1}.png"));
-                    TestNote($"nda {testNdaStep + 1}: shown, {form.Body.Text.Length} chars, name line {(form.Body.Text.Contains("Participant name or account name: " + text.Name) ? "ok" : "MISSING")}, answer {answer}");
+                    TestNote($"nda {testNdaStep + 1}: shown, {form.Body.Text.Length} chars, name line {(form.Body.Text.Contains("Participant name or account name: " + agreement.Name) ? "ok" : "MISSING")}, answer {answer}");
                     testNdaStep++;
                     agreed = answer == "agree";
                     form.Close();
@@ -1160,7 +1160,7 @@ namespace EvtaNix.Launcher
                 agreementOpen = null;
             }
             if (login == null) return; // logged out meanwhile
-            var sent = await Api.AgreementAnswer(opts.Api, login.Ticket, text.Version, agreed, LauncherVersion);
+            var sent = await Api.AgreementAnswer(opts.Api, login.Ticket, agreement.Hash, agreed, LauncherVersion);
             if (login == null) return; // logged out while the answer was on its way
             if (agreed && sent.Ok) { login.Agreed = true; if (ready) progressText.Text = "Thank you. Ready to play."; }
             else if (agreed) progressText.Text = "Your answer didn't reach the server (" + sent.Error + "). Press AGREEMENT to try again.";
