@@ -43,16 +43,16 @@ namespace EvtaNix.Launcher
             var f = Dialog("EvtaNix - Submit a ticket", 520, 406); L(f, "SUBMIT A TICKET", 20, 16, 400, 26, 13, FontStyle.Bold, Color.White);
             bool banned = login != null && login.IsBanned;
             // A banned account gets Ban Appeal as the first choice.
-            var cats = banned
+            (int id, string name)[] cats = banned
                 ? new[] { (6, "Ban Appeal"), (5, "Account Support"), (7, "Payment Support"), (3, "Bug"), (4, "Suggestion") }
                 : new[] { (3, "Bug"), (4, "Suggestion"), (5, "Account Support"), (7, "Payment Support"), (6, "Ban Appeal") };
             var picks = new RadioButton[cats.Length];
             for (int i = 0; i < cats.Length; i++)
             {
-                picks[i] = new RadioButton { Text = cats[i].Item2, Location = new Point(i < 3 ? 22 + i * 160 : 22 + (i - 3) * 160, i < 3 ? 52 : 78), AutoSize = true, Checked = i == 0, ForeColor = Theme.Text }; f.Controls.Add(picks[i]);
+                picks[i] = new RadioButton { Text = cats[i].name, Location = new Point(i < 3 ? 22 + i * 160 : 22 + (i - 3) * 160, i < 3 ? 52 : 78), AutoSize = true, Checked = i == 0, ForeColor = Theme.Text }; f.Controls.Add(picks[i]);
             }
             // the id of the checked category
-            int CategoryId() => cats[Math.Max(0, Array.FindIndex(picks, p => p.Checked))].Item1;
+            int CategoryId() => cats[Math.Max(0, Array.FindIndex(picks, p => p.Checked))].id;
             var text = new TextBox { Multiline = true, Location = new Point(22, 112), Size = new Size(476, 170), BackColor = Theme.Field, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, ScrollBars = ScrollBars.Vertical, MaxLength = 2000 };
             f.Controls.Add(text);
             string crash = LatestCrash(o.GameDir);
@@ -115,7 +115,7 @@ namespace EvtaNix.Launcher
             var sizes = Scaling.ResolutionChoices(out physical, out scaled);
             // the game's own pick first, then the sizes offered for this screen, then whatever was saved before when it is not among them
             res.Items.Add(new ResItem("Game default", ""));
-            foreach (var sz in sizes) res.Items.Add(new ResItem(sz.Item1 + "x" + sz.Item2 + (scaled && sz.Item1 == physical.Width && sz.Item2 == physical.Height ? " (screen)" : ""), sz.Item1 + "x" + sz.Item2));
+            foreach (var sz in sizes) res.Items.Add(new ResItem(sz.Width + "x" + sz.Height + (scaled && sz.Width == physical.Width && sz.Height == physical.Height ? " (screen)" : ""), sz.Width + "x" + sz.Height));
             string saved = o.Get("launch_res");
             if (saved.Length > 0 && !res.Items.Cast<ResItem>().Any(i => i.Value == saved)) res.Items.Add(new ResItem(saved + " (saved)", saved));
             res.SelectedItem = res.Items.Cast<ResItem>().FirstOrDefault(i => i.Value == saved) ?? res.Items[0];

@@ -418,7 +418,7 @@ namespace EvtaNix.Launcher
             Controls.Add(resendLink);
             resendLink.BringToFront();
 
-            var socials = new[]
+            (string label, string url)[] socials =
             {
                 ("Discord", DiscordUrl),
                 ("YouTube", "https://www.youtube.com/@ExampleStudio"),
@@ -426,7 +426,7 @@ namespace EvtaNix.Launcher
                 ("X", "https://x.com/ExampleStudio"),
                 ("Website", opts.Api),
             };
-            string links = string.Join("    ", Array.ConvertAll(socials, x => x.Item1));
+            string links = string.Join("    ", Array.ConvertAll(socials, x => x.label));
             var social = new LinkLabel
             {
                 Text = links,

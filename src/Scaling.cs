@@ -117,17 +117,17 @@ namespace EvtaNix.Launcher
         // Resolutions offered in the dropdown: 1280x720 .. 3840x2160. When
         // the display is scaled, only those that fit the screen, plus the
         // screen's own size when that isn't one of them, smallest first.
-        public static List<(int, int)> ResolutionChoices(out Size screen, out bool scaled)
+        public static List<(int Width, int Height)> ResolutionChoices(out Size screen, out bool scaled)
         {
             screen = TestWorkArea?.Size ?? Screen.PrimaryScreen.Bounds.Size;
             scaled = DisplayScale > 1.01f;
-            var all = new List<(int, int)> { (1280, 720), (1600, 900), (1920, 1080),
+            var all = new List<(int Width, int Height)> { (1280, 720), (1600, 900), (1920, 1080),
                                               (2560, 1440), (3200, 1800), (3840, 2160) };
-            if (!scaled) return all.Where(c => c.Item1 != 3200).ToList();
+            if (!scaled) return all.Where(c => c.Width != 3200).ToList();
             int sw = screen.Width, sh = screen.Height;
-            var list = all.Where(c => c.Item1 <= sw && c.Item2 <= sh).ToList();
+            var list = all.Where(c => c.Width <= sw && c.Height <= sh).ToList();
             if (!list.Contains((sw, sh))) list.Add((sw, sh));
-            return list.OrderBy(c => c.Item1 * c.Item2).ToList();
+            return list.OrderBy(c => c.Width * c.Height).ToList();
         }
 
         public static string Describe()
@@ -168,7 +168,7 @@ namespace EvtaNix.Launcher
             var choices = ResolutionChoices(out Size screen, out bool scaled);
             report.Add(string.Format("  resolutions ({0}, screen {1}x{2}): ",
                 scaled ? "scaled" : "100 %", screen.Width, screen.Height)
-                + string.Join(", ", choices.Select(r => r.Item1 + "x" + r.Item2)));
+                + string.Join(", ", choices.Select(r => r.Width + "x" + r.Height)));
 
             // A notice with a long message, so the wrapping is checked too.
             using (var n = new NoticeForm("ACCOUNT HAS BEEN BANNED!",
