@@ -706,8 +706,8 @@ namespace EvtaNix.Launcher
                     ? "None of your friends is playing right now."
                     : string.Join("   ", crew.Take(6).Select(f => $"{f["name"]} ({f["world"]})"));
             }
-            var share = d.TryGetValue("control", out var ck) && ck is object[] arr3 && arr3.Length == 3
-                ? arr3.Select(x => Convert.ToDouble(x)).ToArray() : null;
+            var share = d.TryGetValue("control", out var ck) && ck is object[] control && control.Length == 3
+                ? control.Select(x => Convert.ToDouble(x)).ToArray() : null;
             controlBar.Shares = share;
             controlBar.Invalidate();
             controlLine.Text = share == null

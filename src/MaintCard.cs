@@ -317,8 +317,8 @@ namespace EvtaNix.Launcher
             double hold = 0.38 * (1.0 - u);
             float alpha = (float)Math.Min(1.0, 0.62 + 0.4 * u) * (rnd.NextDouble() < 0.18 * (1 - u) ? 0.6f : 1f);
 
-            int half2 = (int)(h / 2.0 * spread);
-            int top = h / 2 - half2, bottom = h / 2 + half2;
+            int halfBand = (int)(h / 2.0 * spread);
+            int top = h / 2 - halfBand, bottom = h / 2 + halfBand;
             using (ImageAttributes red = Channel(1f, 0f, 0f, 0.55f * alpha))
             using (ImageAttributes cyan = Channel(0f, 1f, 1f, 0.55f * alpha))
             using (ImageAttributes white = Channel(1f, 1f, 1f, 0.85f * alpha))
@@ -342,7 +342,7 @@ namespace EvtaNix.Launcher
             int noisy = (int)Math.Round(4.0 * (1.0 - u));
             for (int i = 0; i < noisy; i++)
             {
-                int y2 = h / 2 - half2 + rnd.Next(Math.Max(1, 2 * half2));
+                int y2 = h / 2 - halfBand + rnd.Next(Math.Max(1, 2 * halfBand));
                 int x2 = margin + (int)((rnd.NextDouble() * 2 - 1) * drift);
                 int len = (int)(w * (0.3 + 0.7 * rnd.NextDouble()));
                 using (SolidBrush mote = new SolidBrush(i % 2 == 0 ? Color.FromArgb(170, 90, 235, 255) : Color.FromArgb(150, 255, 70, 190)))
